@@ -1,0 +1,6 @@
+using BepInEx;
+using HarmonyLib;
+
+namespace SolvaVik.Backpacks;
+
+internal enum DeathLocationRead { Legacy, Valid, Invalid }
