@@ -19,7 +19,7 @@ namespace GarleNia;
 
 /// <summary>Shows fermenter status on a sign without changing the fermenter's logic.</summary>
 [BepInPlugin(Id, "GarleNia", "1.0.7")]
-[BepInDependency("com.selmelor.solvavikqol", "1.0.10")]
+[BepInDependency("com.selmelor.ralrino", "1.0.10")]
 public sealed class Plugin : BaseUnityPlugin
 {
     private const string Id = "com.selmelor.garlenia";

@@ -334,6 +334,22 @@ internal static class BackpackAuthority
         }
     }
 
+    /// <summary>
+    /// Called after Player.RPC_OnDeath. On a server, the dead player's dedicated state drops its
+    /// pending opens, as TickDedicated does when it reads the dead flag.
+    /// </summary>
+    internal static void NotifyDedicatedPlayerDeath(Player player)
+    {
+        if (player == null || ZNet.instance == null || !ZNet.instance.IsServer()) return;
+        ZDOID character = player.GetZDOID();
+        foreach (DedicatedPlayerState state in DedicatedStates.Values)
+        {
+            if (state.CharacterId != character) continue;
+            state.OpenAt = -1f;
+            state.OpenAttemptsRemaining = 0;
+        }
+    }
+
     private static void TickDedicated(Plugin plugin)
     {
         if (ZDOMan.instance == null || ZNetScene.instance == null || ZoneSystem.instance == null || ZRoutedRpc.instance == null) return;

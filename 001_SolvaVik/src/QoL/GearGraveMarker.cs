@@ -326,3 +326,29 @@ internal static class GearMarkerRules {
     internal static bool ShouldClear(bool ownGrave, bool backpackGrave, bool registeredGearGrave, bool confirmedEmpty) =>
         ownGrave && !backpackGrave && registeredGearGrave && confirmedEmpty;
 }
+
+[HarmonyPatch(typeof(Player), "OnDeath")]
+internal static class PlayerGearDeathMarkerPatch
+{
+    internal sealed class DeathMarkerState
+    {
+        internal bool AddMarker;
+        internal Vector3 Position;
+    }
+
+    private static void Prefix(Player __instance, ref DeathMarkerState __state)
+    {
+        __state = new DeathMarkerState();
+        if (__instance == null || __instance != Player.m_localPlayer) return;
+        SyncedSettings s = Plugin.Instance == null ? null : Plugin.Instance.Effective;
+        if (s == null || !s.GearGraveMarker) return;
+        if (!GearGraveService.ContainsRealGear(__instance.GetInventory())) return;
+        __state.AddMarker = true;
+        __state.Position = __instance.transform.position;
+    }
+
+    private static void Postfix(DeathMarkerState __state)
+    {
+        if (__state != null && __state.AddMarker) GearGraveService.RegisterDeath(__state.Position);
+    }
+}

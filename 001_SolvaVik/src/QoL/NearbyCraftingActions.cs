@@ -30,7 +30,7 @@ namespace SolvaVik.QoL
       return HasCarriedMaterials(player, recipe.m_resources, upgrade == null ? 1 : upgrade.m_quality + 1, amount, recipe.m_requireOnlyOneIngredient);
     }
 
-    internal static bool HasCarriedMaterials(Player player, Piece.Requirement[] resources, int quality, int amount, bool oneIngredient)
+    internal static bool HasCarriedMaterials(Player player, Piece.Requirement[] resources, int quality = 0, int amount = 1, bool oneIngredient = false)
     {
       Inventory inventory = player.GetInventory();
       // The empty container list limits the needs to what is carried, and a null result counts as

@@ -323,42 +323,6 @@ namespace SolvaVik.QoL
         }
     }
 
-    [HarmonyPatch(typeof(Player), "StartEmote", new Type[] { typeof(string), typeof(bool) })]
-    internal static class PlayerBackpackWaveFallbackPatch
-    {
-        private static void Prefix(Player __instance, string emote)
-        {
-            if (__instance == null || __instance != Player.m_localPlayer || Plugin.Instance == null) return;
-            Plugin.Instance.QueueLocalBackpackFallback(emote);
-        }
-    }
-
-    [HarmonyPatch(typeof(Player), "OnDeath")]
-    internal static class PlayerGearDeathMarkerPatch
-    {
-        internal sealed class DeathMarkerState
-        {
-            internal bool AddMarker;
-            internal Vector3 Position;
-        }
-
-        private static void Prefix(Player __instance, ref DeathMarkerState __state)
-        {
-            __state = new DeathMarkerState();
-            if (__instance == null || __instance != Player.m_localPlayer) return;
-            SyncedSettings s = Plugin.Instance == null ? null : Plugin.Instance.Effective;
-            if (s == null || !s.GearGraveMarker) return;
-            if (!GearGraveService.ContainsRealGear(__instance.GetInventory())) return;
-            __state.AddMarker = true;
-            __state.Position = __instance.transform.position;
-        }
-
-        private static void Postfix(DeathMarkerState __state)
-        {
-            if (__state != null && __state.AddMarker) GearGraveService.RegisterDeath(__state.Position);
-        }
-    }
-
     [HarmonyPatch(typeof(TombStone), "Setup")]
     internal static class TombStoneSetupPatch
     {

@@ -14,6 +14,7 @@ namespace SolvaVik.QoL;
 
 using HarmonyLib;
 using SolvaVik.Backpacks;
+using System;
 using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
@@ -745,5 +746,15 @@ internal static class BackpackHostVisibility
         container.m_name = "Rusty Backpack";
         container.m_checkGuardStone = false;
         container.m_autoDestroyEmpty = false;
+    }
+}
+
+[HarmonyPatch(typeof(Player), "StartEmote", new Type[] { typeof(string), typeof(bool) })]
+internal static class PlayerBackpackWaveFallbackPatch
+{
+    private static void Prefix(Player __instance, string emote)
+    {
+        if (__instance == null || __instance != Player.m_localPlayer || Plugin.Instance == null) return;
+        Plugin.Instance.QueueLocalBackpackFallback(emote);
     }
 }

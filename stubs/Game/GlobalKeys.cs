@@ -1,0 +1,17 @@
+// Stand-in for the game's GlobalKeys.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.UI;
+using TMPro;
+using Object = UnityEngine.Object;
+
+public enum GlobalKeys
+{
+    DeathPenaltyOff,
+    NoCost,
+    NoCraftCost,
+    NoUpgradeCost,
+    NoWorkbench,
+}

@@ -1,0 +1,12 @@
+// Stand-in for the game's Sign.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.UI;
+using TMPro;
+using Object = UnityEngine.Object;
+
+public partial class Sign : Component
+{
+}

@@ -1,0 +1,13 @@
+// Stand-in for the game's UITooltip.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.UI;
+using TMPro;
+using Object = UnityEngine.Object;
+
+public partial class UITooltip
+{
+    public string m_text;
+}

@@ -1,0 +1,15 @@
+// Stand-in for the game's Version.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.UI;
+using TMPro;
+using Object = UnityEngine.Object;
+
+public partial class Version
+{
+    public enum Item
+    {
+    }
+}

@@ -1,0 +1,30 @@
+// Stand-in for the Unity engine's InputField.
+using UnityEngine;
+using UnityEngine.EventSystems;
+
+namespace UnityEngine.UI
+{
+    /// <summary>A text field: focused after ActivateInputField while its object stays selected in
+    /// the current event system.</summary>
+    public class InputField : MonoBehaviour
+    {
+        private bool active;
+
+        public bool isFocused => active && isActiveAndEnabled && EventSystem.current != null
+            && EventSystem.current.currentSelectedGameObject == gameObject;
+
+        /// <summary>Selects this field and starts text entry; needs an event system.</summary>
+        public void ActivateInputField()
+        {
+            var system = EventSystem.current;
+            if (system == null || !isActiveAndEnabled)
+                return;
+            system.SetSelectedGameObject(gameObject);
+            active = true;
+        }
+
+        public void DeactivateInputField() => active = false;
+
+        private void OnDisable() => active = false;
+    }
+}
