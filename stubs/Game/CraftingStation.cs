@@ -1,21 +1,86 @@
-// Stand-in for the game's CraftingStation.
+// Stand-in for the game's CraftingStation: a workbench-like object; every live station is listed
+// in Instances. Its level is 1 plus its live attached extensions; it is usable within m_useDistance
+// and lets pieces that need it be built within m_rangeBuild.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.UI;
-using TMPro;
 using Object = UnityEngine.Object;
 
-public partial class CraftingStation : Component
+public partial class CraftingStation : MonoBehaviour
 {
-    public bool CheckUsable(Player player, bool showMessage) { throw new System.NotImplementedException(); }
-    public int GetLevel(bool resourcesSpent) { throw new System.NotImplementedException(); }
-    public static bool HaveBuildStationInRange(string name, Vector3 point) { throw new System.NotImplementedException(); }
-    public static List<CraftingStation> Instances { get; }
-    public bool m_canRepair;
-    public string m_name;
-    public EffectList m_repairItemDoneEffects;
+    public string m_name = "";
+    public Sprite m_icon;
+    public float m_discoverRange = 4f;
+    public float m_rangeBuild = 10f;
+    public bool m_craftRequireRoof = true;
+    public bool m_craftRequireFire = true;
+    public float m_useDistance = 2f;
+    public bool m_canRepair = true;
     public bool m_upgrader;
-    public float m_useDistance;
+    public EffectList m_craftItemEffects = new EffectList();
+    public EffectList m_craftItemDoneEffects = new EffectList();
+    public EffectList m_repairItemDoneEffects = new EffectList();
+    public List<GameObject> m_attachedExtensions = new List<GameObject>();
+
+    public static List<CraftingStation> Instances { get; } = new List<CraftingStation>();
+
+    private void Awake() => Instances.Add(this);
+
+    private void OnDestroy() => Instances.Remove(this);
+
+    public int GetLevel(bool resourcesSpent = true)
+    {
+        int level = 1;
+        foreach (GameObject extension in m_attachedExtensions)
+            if (extension && extension.activeInHierarchy)
+                level++;
+        return level;
+    }
+
+    /// <summary>True when the station is live and enabled (roof and fire are not simulated: a
+    /// station always counts as covered and lit).</summary>
+    public bool CheckUsable(Player player, bool showMessage) => this && isActiveAndEnabled && player != null;
+
+    public bool InUseDistance(Humanoid human) => Vector3.Distance(human.transform.position, transform.position) < m_useDistance;
+
+    public static bool HaveBuildStationInRange(string name, Vector3 point) => FindClosestStationInRange(name, point, 0f) != null;
+
+    /// <summary>The nearest live station of that name whose build range (or the given range,
+    /// when larger) covers the point.</summary>
+    public static CraftingStation FindClosestStationInRange(string name, Vector3 point, float range)
+    {
+        CraftingStation best = null;
+        float bestDistance = float.MaxValue;
+        foreach (CraftingStation station in Instances)
+        {
+            if (!station || !station.isActiveAndEnabled || station.m_name != name)
+                continue;
+            float distance = Vector3.Distance(station.transform.position, point);
+            if (distance <= Math.Max(range, station.m_rangeBuild) && distance < bestDistance)
+            {
+                best = station;
+                bestDistance = distance;
+            }
+        }
+        return best;
+    }
+
+    /// <summary>The nearest live station whose use distance covers the point.</summary>
+    public static CraftingStation GetCraftingStation(Vector3 point)
+    {
+        CraftingStation best = null;
+        float bestDistance = float.MaxValue;
+        foreach (CraftingStation station in Instances)
+        {
+            if (!station || !station.isActiveAndEnabled)
+                continue;
+            float distance = Vector3.Distance(station.transform.position, point);
+            if (distance <= station.m_useDistance && distance < bestDistance)
+            {
+                best = station;
+                bestDistance = distance;
+            }
+        }
+        return best;
+    }
 }

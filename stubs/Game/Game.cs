@@ -1,11 +1,6 @@
-// Stand-in for the game's Game.
+// Stand-in for the game's Game: the world's difficulty level (m_worldLevel), which scales item
+// levels.
 using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using TMPro;
-using Object = UnityEngine.Object;
 
 public partial class Game
 {

@@ -1,4 +1,5 @@
-// Stand-in for the game's GlobalKeys.
+// Stand-in for the game's GlobalKeys: the world keys (ZoneSystem global keys) the game and the
+// add-ons test, by enum member.
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Stand-in for the game's Ship.
+// Stand-in for the game's Ship: marks an object as a ship (containers on it are its storage).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -7,6 +7,7 @@ using UnityEngine.UI;
 using TMPro;
 using Object = UnityEngine.Object;
 
-public partial class Ship
+public partial class Ship : MonoBehaviour
 {
+    public string m_name = "Ship";
 }

@@ -1,13 +1,14 @@
-// Stand-in for the game's UITooltip.
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for the game's UITooltip: the tooltip text (topic and body) a UI element shows on hover.
 using UnityEngine;
-using UnityEngine.UI;
-using TMPro;
-using Object = UnityEngine.Object;
 
-public partial class UITooltip
+public partial class UITooltip : MonoBehaviour
 {
-    public string m_text;
+    public string m_topic = "";
+    public string m_text = "";
+
+    public void Set(string topic, string text)
+    {
+        m_topic = topic ?? "";
+        m_text = text ?? "";
+    }
 }

@@ -1,15 +1,13 @@
-// Stand-in for the game's Version.
+// Stand-in for the game's Version: the save-format version numbers; Item is the format of a
+// serialized inventory (Current = 110).
 using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using TMPro;
-using Object = UnityEngine.Object;
 
 public partial class Version
 {
     public enum Item
     {
+        Current = 110,
     }
+
+    public static Version.Item CurrentItemVersion => Version.Item.Current;
 }

@@ -1,29 +1,46 @@
-// Stand-in for the game's ZDOVars.
+// Stand-in for the game's ZDOVars: the key hashes of the values game objects keep in their ZDOs,
+// each the stable hash of a plain key name.
 using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using TMPro;
-using Object = UnityEngine.Object;
 
 public static partial class ZDOVars
 {
-    public static int s_addedDefaultItems;
-    public static int s_cheatedQueued;
-    public static int s_dead;
-    public static int s_emote;
-    public static int s_emoteID;
-    public static int s_fuel;
-    public static int s_inUse;
-    public static int s_itemData;
-    public static int s_items;
-    public static int s_owner;
-    public static int s_ownerName;
-    public static int s_piece;
-    public static int s_playerID;
-    public static int s_queued;
-    public static int s_spawnPoint;
-    public static int s_spawnTime;
-    public static int s_state;
+    public static int s_addedDefaultItems = "addedDefaultItems".GetStableHashCode();
+    public static int s_cheatedQueued = "cheatedQueued".GetStableHashCode();
+    public static int s_dead = "dead".GetStableHashCode();
+    public static int s_emote = "emote".GetStableHashCode();
+    public static int s_emoteID = "emoteID".GetStableHashCode();
+    public static int s_fuel = "fuel".GetStableHashCode();
+    public static int s_inUse = "inUse".GetStableHashCode();
+    public static int s_itemData = "itemData".GetStableHashCode();
+    public static int s_items = "items".GetStableHashCode();
+    public static int s_owner = "owner".GetStableHashCode();
+    public static int s_ownerName = "ownerName".GetStableHashCode();
+    public static int s_piece = "piece".GetStableHashCode();
+    public static int s_playerID = "playerID".GetStableHashCode();
+    public static int s_playerName = "playerName".GetStableHashCode();
+    public static int s_queued = "queued".GetStableHashCode();
+    public static int s_spawnPoint = "spawnPoint".GetStableHashCode();
+    public static int s_spawnTime = "spawnTime".GetStableHashCode();
+    public static int s_state = "state".GetStableHashCode();
+    public static int s_creator = "creator".GetStableHashCode();
+    public static int s_health = "health".GetStableHashCode();
+    public static int s_text = "text".GetStableHashCode();
+    public static int s_author = "author".GetStableHashCode();
+    public static int s_content = "content".GetStableHashCode();
+    public static int s_startTime = "startTime".GetStableHashCode();
+    public static int s_accTime = "accTime".GetStableHashCode();
+    public static int s_bakeTimer = "bakeTimer".GetStableHashCode();
+    public static int s_spawnAmount = "spawnAmount".GetStableHashCode();
+    public static int s_timeOfDeath = "timeOfDeath".GetStableHashCode();
+    public static int s_stack = "stack".GetStableHashCode();
+    public static int s_quality = "quality".GetStableHashCode();
+    public static int s_durability = "durability".GetStableHashCode();
+    public static int s_variant = "variant".GetStableHashCode();
+    public static int s_crafterID = "crafterID".GetStableHashCode();
+    public static int s_crafterName = "crafterName".GetStableHashCode();
+    public static int s_worldLevel = "worldLevel".GetStableHashCode();
+    public static int s_pickedUp = "pickedUp".GetStableHashCode();
+    public static int s_user = "user".GetStableHashCode();
+    public static int s_permitted = "permitted".GetStableHashCode();
+    public static int s_enabled = "enabled".GetStableHashCode();
 }

@@ -1,16 +1,32 @@
-// Stand-in for the game's ZNetPeer.
+// Stand-in for the game's ZNetPeer: a connected machine as this one sees it -- its uid, player
+// name, character ZDO, reference position, whether it is the server, and whether its handshake
+// is done (IsReady).
 using System;
-using System.Collections;
-using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.UI;
-using TMPro;
-using Object = UnityEngine.Object;
 
 public partial class ZNetPeer
 {
-    public bool IsReady() { throw new System.NotImplementedException(); }
-    public ZDOID m_characterID;
-    public string m_playerName;
     public long m_uid;
+    public ZDOID m_characterID = ZDOID.None;
+    public string m_playerName = "";
+    public bool m_server;
+    public Vector3 m_refPos;
+    public bool m_ready = true;
+
+    public ZNetPeer()
+    {
+    }
+
+    public ZNetPeer(long uid, string playerName, bool server)
+    {
+        m_uid = uid;
+        m_playerName = playerName ?? "";
+        m_server = server;
+    }
+
+    public bool IsReady() => m_ready && m_uid != 0L;
+
+    public Vector3 GetRefPos() => m_refPos;
+
+    public override string ToString() => "peer " + m_uid + " (" + m_playerName + ")";
 }

@@ -1,16 +1,78 @@
-// Stand-in for the game's ZoneSystem.
+// Stand-in for the game's ZoneSystem: the world's global keys (lower-case names such as
+// "defeated_eikthyr" or "nocraftcost", optionally followed by a space and a value) and its ground,
+// a flat plane at m_groundHeight.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.UI;
-using TMPro;
-using Object = UnityEngine.Object;
 
 public partial class ZoneSystem
 {
-    public bool GetGlobalKey(GlobalKeys key) { throw new System.NotImplementedException(); }
-    public bool GetGlobalKey(string name) { throw new System.NotImplementedException(); }
-    public float GetGroundHeight(Vector3 p) { throw new System.NotImplementedException(); }
-    public static ZoneSystem instance { get; }
+    private readonly Dictionary<string, string> m_globalKeys = new Dictionary<string, string>();
+    public float m_groundHeight;
+    public float m_waterLevel = -100f;
+
+    public static ZoneSystem instance { get; internal set; }
+
+    private static void Split(string key, out string name, out string value)
+    {
+        key = (key ?? "").Trim().ToLowerInvariant();
+        int space = key.IndexOf(' ');
+        name = space < 0 ? key : key.Substring(0, space);
+        value = space < 0 ? "" : key.Substring(space + 1).Trim();
+    }
+
+    public bool GetGlobalKey(GlobalKeys key) => GetGlobalKey(key.ToString());
+
+    public bool GetGlobalKey(string name)
+    {
+        Split(name, out string key, out _);
+        return m_globalKeys.ContainsKey(key);
+    }
+
+    public bool GetGlobalKey(string name, out string value)
+    {
+        Split(name, out string key, out _);
+        return m_globalKeys.TryGetValue(key, out value);
+    }
+
+    public void SetGlobalKey(GlobalKeys key) => SetGlobalKey(key.ToString());
+
+    public void SetGlobalKey(GlobalKeys key, float value) =>
+        SetGlobalKey(key + " " + value.ToString(System.Globalization.CultureInfo.InvariantCulture));
+
+    /// <summary>Sets a key ("name" or "name value").</summary>
+    public void SetGlobalKey(string name)
+    {
+        Split(name, out string key, out string value);
+        if (key.Length > 0)
+            m_globalKeys[key] = value;
+    }
+
+    public void RemoveGlobalKey(GlobalKeys key) => RemoveGlobalKey(key.ToString());
+
+    public void RemoveGlobalKey(string name)
+    {
+        Split(name, out string key, out _);
+        m_globalKeys.Remove(key);
+    }
+
+    public void ResetGlobalKeys() => m_globalKeys.Clear();
+
+    public List<string> GetGlobalKeys()
+    {
+        var list = new List<string>();
+        foreach (KeyValuePair<string, string> pair in m_globalKeys)
+            list.Add(pair.Value.Length == 0 ? pair.Key : pair.Key + " " + pair.Value);
+        return list;
+    }
+
+    public float GetGroundHeight(Vector3 p) => m_groundHeight;
+
+    public bool GetGroundHeight(Vector3 p, out float height)
+    {
+        height = m_groundHeight;
+        return true;
+    }
+
+    public float GetSolidHeight(Vector3 p) => m_groundHeight;
 }

@@ -345,9 +345,7 @@ namespace UnityEngine
             copy.tag = source.tag;
             if (source.transform is RectTransform)
                 copy.Attach(new RectTransform());
-            copy.transform.CopyFrom(source.transform);
-            copy.transform.children.Clear();
-            copy.transform.ReplaceParentLink(null);
+            copy.transform.CopyLocal(source.transform);
             if (parent != null)
             {
                 copy.transform.ReplaceParentLink(parent);

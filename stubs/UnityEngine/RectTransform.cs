@@ -77,9 +77,9 @@ namespace UnityEngine
             fourCornersArray[3] = TransformPoint(new Vector3(xMin + size.x, yMin, 0f));
         }
 
-        internal override void CopyFrom(Transform other)
+        internal override void CopyLocal(Transform other)
         {
-            base.CopyFrom(other);
+            base.CopyLocal(other);
             if (other is RectTransform r)
             {
                 anchoredPosition = r.anchoredPosition;

@@ -137,11 +137,16 @@ namespace UnityEngine
 
         public IEnumerator GetEnumerator() => new List<Transform>(children).GetEnumerator();
 
-        internal virtual void CopyFrom(Transform other)
+        internal virtual void CopyLocal(Transform other)
         {
             localPosition = other.localPosition;
             localRotation = other.localRotation;
             localScale = other.localScale;
+        }
+
+        internal void CopyFrom(Transform other)
+        {
+            CopyLocal(other);
             parentTransform = other.parentTransform;
             if (parentTransform != null)
                 parentTransform.children[parentTransform.children.IndexOf(other)] = this;
