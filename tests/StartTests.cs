@@ -11,7 +11,7 @@ namespace SolvaVik.Tests;
 
 public class StartTests
 {
-    private static readonly string SettingsFile = Path.Combine(World.ConfigFolder, "com.selmelor.ralrino.cfg");
+    private static readonly string SettingsFile = World.SettingsFile;
 
     private static string[] PatchedMethods() => Harmony.GetAllPatchedMethods()
         .Where(m => Harmony.GetPatchInfo(m) is Patches p && p.Prefixes.Count + p.Postfixes.Count + p.Transpilers.Count + p.Finalizers.Count > 0)
@@ -53,8 +53,7 @@ public class StartTests
     [Fact]
     public void SettingsAreWrittenWithDefaultsAndAnEditIsReadOnTheNextStart()
     {
-        if (File.Exists(SettingsFile))
-            File.Delete(SettingsFile);
+        World.ResetSettings();
         using (new World())
         {
             string text = File.ReadAllText(SettingsFile);
@@ -63,11 +62,18 @@ public class StartTests
             Assert.Contains("Enabled = true", text);
         }
         File.WriteAllText(SettingsFile, File.ReadAllText(SettingsFile).Replace("RangeMeters = 20", "RangeMeters = 35"));
-        using (new World())
+        try
         {
-            string reread = File.ReadAllText(SettingsFile);
-            Assert.Contains("RangeMeters = 35", reread);
-            Assert.DoesNotContain("RangeMeters = 20", reread);
+            using (new World())
+            {
+                string reread = File.ReadAllText(SettingsFile);
+                Assert.Contains("RangeMeters = 35", reread);
+                Assert.DoesNotContain("RangeMeters = 20", reread);
+            }
+        }
+        finally
+        {
+            File.Delete(SettingsFile);
         }
     }
 }

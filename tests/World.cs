@@ -36,6 +36,41 @@ public sealed class World : IDisposable
 
     public void Frames(float seconds) => Engine.Run(seconds);
 
+    /// <summary>SolvaVik QoL's settings file.</summary>
+    public static string SettingsFile => Path.Combine(ConfigFolder, "com.selmelor.ralrino.cfg");
+
+    /// <summary>Deletes SolvaVik's settings file, so the next start writes the defaults.</summary>
+    public static void ResetSettings()
+    {
+        if (File.Exists(SettingsFile))
+            File.Delete(SettingsFile);
+    }
+
+    /// <summary>Edits one setting in SolvaVik's settings file as a user would (adding the section or
+    /// key if absent); the file's stamp moves on so a running plug-in rereads it.</summary>
+    public static void SetSetting(string section, string key, string value)
+    {
+        var lines = File.Exists(SettingsFile) ? File.ReadAllLines(SettingsFile).ToList() : new List<string>();
+        int start = lines.FindIndex(l => l.Trim() == "[" + section + "]");
+        if (start < 0)
+        {
+            lines.Add("[" + section + "]");
+            start = lines.Count - 1;
+        }
+        int end = lines.FindIndex(start + 1, l => l.Trim().StartsWith("["));
+        if (end < 0)
+            end = lines.Count;
+        int at = lines.FindIndex(start + 1, end - start - 1, l => l.Split('=')[0].Trim() == key && l.Contains('='));
+        if (at >= 0)
+            lines[at] = key + " = " + value;
+        else
+            lines.Insert(end, key + " = " + value);
+        DateTime before = File.Exists(SettingsFile) ? File.GetLastWriteTimeUtc(SettingsFile) : DateTime.MinValue;
+        Directory.CreateDirectory(ConfigFolder);
+        File.WriteAllLines(SettingsFile, lines);
+        File.SetLastWriteTimeUtc(SettingsFile, new DateTime(Math.Max(File.GetLastWriteTimeUtc(SettingsFile).Ticks, before.Ticks) + TimeSpan.TicksPerSecond, DateTimeKind.Utc));
+    }
+
     public void Dispose()
     {
         Chainloader.Unload();

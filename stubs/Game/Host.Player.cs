@@ -1,5 +1,5 @@
 // Stand-in host driver, player part: spawns the local player (or a player owned by another peer)
-// as a networked object, and clears the player statics.
+// as a networked object with its model (a "Visual" child), and clears the player statics.
 using UnityEngine;
 
 public static partial class Host
@@ -29,10 +29,25 @@ public static partial class Host
     {
         var go = new GameObject("Player");
         go.transform.position = position;
+        AddVisual(go);
         go.AddComponent<ZNetView>();
         var player = go.AddComponent<Player>();
         player.SetPlayerID(playerId, name);
         return player;
+    }
+
+    /// <summary>The player's model, as the game's player prefab has it: a "Visual" child holding the
+    /// body, a skinned mesh of a 0.6 x 1.8 x 0.4 m box standing on the player's position.</summary>
+    private static void AddVisual(GameObject player)
+    {
+        var visual = new GameObject("Visual");
+        visual.transform.SetParent(player.transform, false);
+        var body = new GameObject("body");
+        body.transform.SetParent(visual.transform, false);
+        var corners = new Vector3[8];
+        for (int i = 0; i < 8; i++)
+            corners[i] = new Vector3((i & 1) == 0 ? -0.3f : 0.3f, (i & 2) == 0 ? 0f : 1.8f, (i & 4) == 0 ? -0.2f : 0.2f);
+        body.AddComponent<SkinnedMeshRenderer>().sharedMesh = new Mesh { name = "body", vertices = corners };
     }
 
     /// <summary>Driver: forgets the local player and the list of players.</summary>

@@ -3,7 +3,8 @@
 // "equiped", "queued", "noteleport", "durability" and "selected"), rebuilt when the inventory's size
 // changes and refilled from its items on every UpdateInventory. A click on a cell is reported to
 // m_onSelected (with the modifier) or m_onRightClick; DropItem puts a dragged item (or part of
-// its stack) on a cell: onto an empty cell, onto a stack of the same item, or swapped with another.
+// its stack) on a cell: onto an empty cell, onto a stack of the same item, or swapped with another
+// (a whole stack moved within one grid keeps its identity and only changes cell).
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -204,6 +205,16 @@ public partial class InventoryGrid : MonoBehaviour
         if (target == item)
             return true;
         amount = Math.Min(amount, item.m_stack);
+        if (fromInventory == m_inventory && amount == item.m_stack && (target == null || target.m_shared.m_name != item.m_shared.m_name
+            || target.m_quality != item.m_quality || target.m_shared.m_maxStackSize <= 1))
+        {
+            // A whole stack moved within one grid only changes cell (swapping with a different item there).
+            if (target != null)
+                target.m_gridPos = item.m_gridPos;
+            item.m_gridPos = pos;
+            m_inventory.Changed();
+            return true;
+        }
         if (target == null)
         {
             if (amount == item.m_stack)

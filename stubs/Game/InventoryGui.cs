@@ -595,6 +595,10 @@ public partial class InventoryGui : MonoBehaviour
         Inventory from = m_currentContainer.GetInventory();
         foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>(from.GetAllItems()))
             MoveItem(from, player.GetInventory(), item);
+        // A Take All that empties a grave ends it as the game does.
+        TombStone tombStone = from.NrOfItems() == 0 ? m_currentContainer.GetComponent<TombStone>() : null;
+        if (tombStone)
+            tombStone.OnTakeAllSuccess();
         UpdateCraftingPanel(false);
     }
 

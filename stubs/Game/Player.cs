@@ -1,8 +1,8 @@
 // Stand-in for the game's Player: the humanoid a person plays. It keeps the player id, custom data
-// and unique keys, an 8x4 inventory saved with the profile, eaten foods whose timers run down, an
-// equip action queue, building (place mode, selected piece, placement ghost, TryPlacePiece and
-// ConsumeResources), crafting checks, teleporting, emotes written to its ZDO, and death, which
-// moves the inventory into a tombstone.
+// (which also holds the unique key-values), an 8x4 inventory saved with the profile, eaten foods
+// whose timers run down, an equip action queue, building (place mode, selected piece, placement
+// ghost, TryPlacePiece and ConsumeResources), crafting checks, teleporting, emotes written to its
+// ZDO (the sit button toggles sitting), and death, which moves the inventory into a tombstone.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -17,8 +17,8 @@ public partial class Player : Humanoid
     public static Player m_localPlayer;
     private static readonly List<Player> s_players = new List<Player>();
 
+    // Custom data: the add-ons' own entries and the unique key-values (AddUniqueKeyValue) alike.
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
-    private Dictionary<string, string> m_uniques = new Dictionary<string, string>();
     private long m_playerID;
     private string m_playerName = "";
 
@@ -87,7 +87,6 @@ public partial class Player : Humanoid
         base.Awake();
         // An instantiated copy gets its own collections, not the prefab's.
         m_customData = new Dictionary<string, string>(m_customData);
-        m_uniques = new Dictionary<string, string>(m_uniques);
         m_foods = new List<Food>();
         m_equipQueue = new List<EquipQueueData>();
         m_buildPieces = new List<Piece>(m_buildPieces);
@@ -139,11 +138,11 @@ public partial class Player : Humanoid
 
     public string GetPlayerName() => m_playerName;
 
-    public void AddUniqueKeyValue(string key, string value) => m_uniques[key] = value;
+    public void AddUniqueKeyValue(string key, string value) => m_customData[key] = value;
 
-    public bool TryGetUniqueKeyValue(string key, out string value) => m_uniques.TryGetValue(key, out value);
+    public bool TryGetUniqueKeyValue(string key, out string value) => m_customData.TryGetValue(key, out value);
 
-    public bool RemoveUniqueKeyValue(string key) => m_uniques.Remove(key);
+    public bool RemoveUniqueKeyValue(string key) => m_customData.Remove(key);
 
     // ---------------------------------------------------------------- frame update
 
@@ -169,6 +168,9 @@ public partial class Player : Humanoid
             Object.Destroy(m_placementGhost);
             m_placementGhost = null;
         }
+        // The sit button toggles sitting (the "sit" emote, held until stopped).
+        if (takeInput && (ZInput.GetButtonDown("Sit") || ZInput.GetButtonDown("JoySit")))
+            StartEmote(m_emote == "sit" && !m_emoteOneshot ? "" : "sit", false);
     }
 
     // ---------------------------------------------------------------- spawn, save and load
@@ -200,12 +202,6 @@ public partial class Player : Humanoid
             pkg.Write(pair.Key);
             pkg.Write(pair.Value);
         }
-        pkg.Write(m_uniques.Count);
-        foreach (var pair in m_uniques)
-        {
-            pkg.Write(pair.Key);
-            pkg.Write(pair.Value);
-        }
         pkg.Write(m_foods.Count);
         foreach (var food in m_foods)
         {
@@ -226,13 +222,6 @@ public partial class Player : Humanoid
         {
             string key = pkg.ReadString();
             m_customData[key] = pkg.ReadString();
-        }
-        m_uniques.Clear();
-        count = pkg.ReadInt();
-        for (int i = 0; i < count; i++)
-        {
-            string key = pkg.ReadString();
-            m_uniques[key] = pkg.ReadString();
         }
         m_foods.Clear();
         count = pkg.ReadInt();
@@ -454,7 +443,8 @@ public partial class Player : Humanoid
         m_placementGhost.transform.rotation = transform.rotation;
     }
 
-    /// <summary>Moves the ghost and, on a place press, places the selected piece and pays for it.</summary>
+    /// <summary>On a place press, places the selected piece and pays for it; then the ghost
+    /// follows the aim (a press acts on the preview the player saw last frame).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdatePlacement(bool takeInput, float dt)
     {
@@ -462,31 +452,33 @@ public partial class Player : Humanoid
             return;
         if (m_selectedPiece != null && !m_placementGhost)
             SetSelectedPiece(m_selectedPiece);
-        UpdatePlacementGhost();
-        if (!takeInput || Hud.IsPieceSelectionVisible())
-            return;
-        if (ZInput.GetButtonDown("Attack") || ZInput.GetButtonDown("JoyPlace"))
-            m_placePressedTime = Time.time;
-        if (Time.time - m_placePressedTime >= 0.2f || Time.time - m_lastToolUseTime <= m_placeDelay)
-            return;
-        m_placePressedTime = -9999f;
-        Piece piece = m_selectedPiece;
-        if (piece == null)
-            return;
-        if (TryPlacePiece(piece))
+        if (takeInput && !Hud.IsPieceSelectionVisible())
         {
-            m_lastToolUseTime = Time.time;
-            if (!NoCostCheat())
-                ConsumeResources(piece.m_resources, 0, -1, 1);
+            if (ZInput.GetButtonDown("Attack") || ZInput.GetButtonDown("JoyPlace"))
+                m_placePressedTime = Time.time;
+            if (Time.time - m_placePressedTime < 0.2f && Time.time - m_lastToolUseTime > m_placeDelay)
+            {
+                m_placePressedTime = -9999f;
+                Piece piece = m_selectedPiece;
+                if (piece != null && TryPlacePiece(piece))
+                {
+                    m_lastToolUseTime = Time.time;
+                    if (!NoCostCheat())
+                        ConsumeResources(piece.m_resources, 0, -1, 1);
+                }
+            }
         }
+        UpdatePlacementGhost();
     }
 
-    /// <summary>Checks the requirements and places the piece where the ghost stands.</summary>
+    /// <summary>Aims the ghost where the player now looks, checks the requirements and places the
+    /// piece where the ghost stands.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TryPlacePiece(Piece piece)
     {
         if (piece == null || !m_placementGhost)
             return false;
+        UpdatePlacementGhost();
         if (!HaveRequirements(piece, RequirementMode.CanBuild))
         {
             Message(MessageHud.MessageType.Center, "$msg_missingrequirement");

@@ -81,7 +81,9 @@ namespace UnityEngine
             Input.Up.Remove(key);
         }
 
-        /// <summary>Driver: destroys every object and clears time, keys and errors.</summary>
+        /// <summary>Driver: destroys every object and clears keys and errors. The clock (and the frame
+        /// count) keeps running, as it does in one Unity process: static throttles (next-scan times,
+        /// frame latches) outlive a reset and must never see time run backwards.</summary>
         public static void Reset()
         {
             foreach (var go in objects.ToList())
@@ -96,8 +98,6 @@ namespace UnityEngine
             pressedNext.Clear();
             releasedNext.Clear();
             Errors.Clear();
-            Time.frameCount = 0;
-            Time.time = Time.unscaledTime = Time.realtimeSinceStartup = 0f;
         }
 
         internal static IEnumerable<GameObject> LiveObjects() => objects.Where(o => o).ToList();
@@ -218,7 +218,13 @@ namespace UnityEngine
                 return;
             }
             var go = obj as GameObject ?? (obj as Transform)?.gameObject;
-            if (go == null || go.destroyed)
+            if (ReferenceEquals(go, null))
+            {
+                // An asset (mesh, render texture...): it is simply gone.
+                obj.destroyed = true;
+                return;
+            }
+            if (go.destroyed)
                 return;
             foreach (var child in go.transform.children.ToList())
                 DestroyNow(child.gameObject);

@@ -95,7 +95,7 @@ internal static class GearGraveService {
                 ? null : SceneInstances.GetValue(ZNetScene.instance) as IDictionary;
             if (instances != null) foreach (object v in new System.Collections.ArrayList(instances.Values)) {
                 if (v is ZNetView view && view != null && view.IsValid()
-                    && view.GetZDO().GetPrefab() == "tombstone".GetStableHashCode())
+                    && view.GetZDO().GetPrefab() == "Player_tombstone".GetStableHashCode())
                     Observe(view.GetComponent<TombStone>());
             }
         }
