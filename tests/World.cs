@@ -19,6 +19,8 @@ public sealed class World : IDisposable
     {
         Paths.ConfigPath = ConfigFolder;
         ManualLogSource.Lines.Clear();
+        // A second of empty frames lets the add-ons' static throttles from an earlier test run out.
+        Engine.Run(1f);
         Host.StartOffline();
         Host.EnsureUi();
         Player = Host.SpawnLocalPlayer(Vector3.zero);
