@@ -38,6 +38,12 @@ public sealed class World : IDisposable
 
     public void Frames(float seconds) => Engine.Run(seconds);
 
+    /// <summary>One of SolvaVik QoL's bound settings, by the plug-in's field name; a change is saved to its file.</summary>
+    public static BepInEx.Configuration.ConfigEntry<T> Setting<T>(string field) =>
+        (BepInEx.Configuration.ConfigEntry<T>)typeof(global::SolvaVik.QoL.Plugin)
+            .GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+            .GetValue(global::SolvaVik.QoL.Plugin.Instance);
+
     /// <summary>SolvaVik QoL's settings file.</summary>
     public static string SettingsFile => Path.Combine(ConfigFolder, "com.selmelor.ralrino.cfg");
 

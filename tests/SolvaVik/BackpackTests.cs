@@ -72,8 +72,6 @@ internal static class Bag
         return Shown();
     }
 
-    internal static ConfigEntry<T> Setting<T>(string field) =>
-        (ConfigEntry<T>)typeof(Plugin).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Plugin.Instance);
 }
 
 public class BackpackTests
@@ -91,7 +89,7 @@ public class BackpackTests
         using var world = new World();
         Host.RegisterWorldPrefabs();
         Host.MakeItemPrefab("Wood");
-        ConfigEntry<int> first = Bag.Setting<int>("backpackInitialSlots"), extra = Bag.Setting<int>("backpackSlotsPerBoss");
+        ConfigEntry<int> first = World.Setting<int>("backpackInitialSlots"), extra = World.Setting<int>("backpackSlotsPerBoss");
         try
         {
             (first.Value, extra.Value) = (10, 12);
@@ -235,7 +233,7 @@ public class BackpackTests
         Assert.Contains(Host.Messages(MessageHud.MessageType.Center), m => m.StartsWith("Rusty Backpack could not open"));
         Assert.Contains(World.Log("Warning"), l => l.Contains("has not arrived"));
 
-        var enabled = Bag.Setting<bool>("backpackEnabled");
+        var enabled = World.Setting<bool>("backpackEnabled");
         try
         {
             enabled.Value = false;

@@ -158,9 +158,7 @@ public class BuildingTests
         wall.m_craftingStation = null;
 
         // With the setting off only carried materials count.
-        var setting = (BepInEx.Configuration.ConfigEntry<bool>)typeof(global::SolvaVik.QoL.Plugin)
-            .GetField("craftFromChests", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-            .GetValue(world.Plugins.OfType<global::SolvaVik.QoL.Plugin>().Single());
+        var setting = World.Setting<bool>("craftFromChests");
         setting.Value = false;
         world.Frames(0.2f);
         Assert.False(StatusBuildable());

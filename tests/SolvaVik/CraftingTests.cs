@@ -44,9 +44,6 @@ public class CraftingTests
 
     private static int Carried(World world, string name) => world.Player.GetInventory().CountItems(name);
 
-    private static ConfigEntry<bool> CraftFromChests(World world) => (ConfigEntry<bool>)typeof(global::SolvaVik.QoL.Plugin)
-        .GetField("craftFromChests", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-        .GetValue(world.Plugins.First(p => p is global::SolvaVik.QoL.Plugin));
 
     [Fact]
     public void CraftAndUpgradeTakeCarriedMaterialsFirstThenTheNearChestOnly()
@@ -125,7 +122,7 @@ public class CraftingTests
         recipe.m_requireOnlyOneIngredient = false;
 
         // With the setting off only carried materials count (the setting is saved: restore it).
-        CraftFromChests(world).Value = false;
+        World.Setting<bool>("craftFromChests").Value = false;
         try
         {
             world.Frames(0.5f);
@@ -137,7 +134,7 @@ public class CraftingTests
         }
         finally
         {
-            CraftFromChests(world).Value = true;
+            World.Setting<bool>("craftFromChests").Value = true;
         }
     }
 
