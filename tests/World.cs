@@ -38,6 +38,22 @@ public sealed class World : IDisposable
 
     public void Frames(float seconds) => Engine.Run(seconds);
 
+    /// <summary>Opens or closes what blocks a hotkey: the inventory, the large map, chat, the console, a
+    /// text input or the menu; "dead" kills the local player.</summary>
+    public void Block(string blocker, bool on)
+    {
+        switch (blocker)
+        {
+            case "inventory": if (on) InventoryGui.instance.Show(null, 1); else InventoryGui.instance.Hide(); break;
+            case "map": Minimap.instance.SetMapMode(on ? Minimap.MapMode.Large : Minimap.MapMode.Small); break;
+            case "chat": Host.SetChatFocus(on); break;
+            case "console": Host.SetConsoleVisible(on); break;
+            case "text": Host.SetTextInputVisible(on); break;
+            case "menu": Host.SetMenuVisible(on); break;
+            case "dead": if (on) Player.SetHealth(0f); break;
+        }
+    }
+
     /// <summary>One of SolvaVik QoL's bound settings, by the plug-in's field name; a change is saved to its file.</summary>
     public static BepInEx.Configuration.ConfigEntry<T> Setting<T>(string field) =>
         (BepInEx.Configuration.ConfigEntry<T>)typeof(global::SolvaVik.QoL.Plugin)

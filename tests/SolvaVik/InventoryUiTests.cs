@@ -216,14 +216,12 @@ public class InventoryUiTests
         var field = new GameObject("SignText", typeof(EventSystem), typeof(TMP_InputField)).GetComponent<TMP_InputField>();
         void Open(bool open)
         {
-            switch (menu)
-            {
-                case "inventory": if (open) InventoryGui.instance.Show(null); else InventoryGui.instance.Hide(); break;
-                case "map": Minimap.instance.SetMapMode(open ? Minimap.MapMode.Large : Minimap.MapMode.Small); break;
-                case "console": Host.SetConsoleVisible(open); break;
-                case "chat": Host.SetChatFocus(open); break;
-                case "field": if (open) field.ActivateInputField(); else field.DeactivateInputField(); break;
-            }
+            if (menu != "field")
+                world.Block(menu, open);
+            else if (open)
+                field.ActivateInputField();
+            else
+                field.DeactivateInputField();
         }
         void PressOne()
         {

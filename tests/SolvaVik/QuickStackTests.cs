@@ -122,26 +122,13 @@ public class QuickStackTests
         Give(world.Player, "Wood", 10);
         var chest = Host.SpawnChest(new Vector3(3f, 0f, 0f), 5, 2, Host.CreateItem("Wood", 1));
         world.Frames(0.6f);
-        void Set(bool on)
-        {
-            switch (blocker)
-            {
-                case "inventory": if (on) InventoryGui.instance.Show(null, 1); else InventoryGui.instance.Hide(); break;
-                case "map": Minimap.instance.SetMapMode(on ? Minimap.MapMode.Large : Minimap.MapMode.Small); break;
-                case "chat": Host.SetChatFocus(on); break;
-                case "console": Host.SetConsoleVisible(on); break;
-                case "text": Host.SetTextInputVisible(on); break;
-                case "menu": Host.SetMenuVisible(on); break;
-                case "dead": if (on) world.Player.SetHealth(0f); break;
-            }
-        }
-        Set(true);
+        world.Block(blocker, true);
         PressP(0.7f);
         Assert.Equal(1, Count(chest, "Wood"));
         Assert.Equal(0, StoredMessages());
         if (blocker == "dead")
             return;
-        Set(false);
+        world.Block(blocker, false);
         world.Frames(0.1f);
         PressP();
         Assert.Equal(11, Count(chest, "Wood"));

@@ -236,16 +236,7 @@ public class SlotsTests
         Player p = world.Player;
         var meat = Make("CookedMeat", Type.Consumable, 5, 20f);
         p.GetInventory().AddItem(meat, Slot(7));
-        switch (blocker)
-        {
-            case "inventory": InventoryGui.instance.Show(null); break;
-            case "map": Minimap.instance.SetMapMode(Minimap.MapMode.Large); break;
-            case "chat": Host.SetChatFocus(true); break;
-            case "console": Host.SetConsoleVisible(true); break;
-            case "text": Host.SetTextInputVisible(true); break;
-            case "menu": Host.SetMenuVisible(true); break;
-            case "dead": p.SetHealth(0f); break;
-        }
+        world.Block(blocker, true);
         Engine.HoldKey(KeyCode.LeftAlt);
         Engine.PressKey(KeyCode.Z);
         Engine.Step();
