@@ -16,7 +16,7 @@ public class BrewStatusTests
     [InlineData("Fermenting", "Mead", 100, 200, "Mead\n0:00 left")]
     [InlineData("Fermenting", "Mead", -1, 0, "Mead\nWaiting for status")]
     [InlineData("Unknown", null, 10, 0, "Fermenter\nWaiting for status")]
-    public void FormatsEachStatusLine(string status, string brew, double total, double elapsed, string expected)
+    public void FormatsEachStatusLine(string status, string? brew, double total, double elapsed, string expected)
     {
         Assert.Equal(expected, BrewStatus.Format(status, brew, total, elapsed));
     }

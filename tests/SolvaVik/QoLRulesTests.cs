@@ -24,7 +24,7 @@ public class QoLRulesTests
     [InlineData("Galdr Table", 4)]
     [InlineData("cauldron", 0)]
     [InlineData(null, 0)]
-    public void StationTiersComeFromTheNameHighestFirst(string name, int tier)
+    public void StationTiersComeFromTheNameHighestFirst(string? name, int tier)
     {
         Assert.Equal(tier, QoLRules.GetRepairStationTier(name));
     }
