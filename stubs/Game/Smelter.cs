@@ -1,7 +1,8 @@
 // Stand-in for the game's Smelter: a processing station whose fuel ("fuel", float) and ore queue
-// ("queued" count, prefab names in "item0".."itemN") live in its ZDO. While its owner has both ore
-// and fuel it turns the first queued ore into its product every m_secPerProduct seconds (time
-// accumulated in "accTime") and drops the product at its output point.
+// ("queued" count, prefab names in "item0".."itemN") live in its ZDO. While its owner has ore and
+// fuel (a station without a fuel item, such as a kiln, needs none) it turns the first queued ore
+// into its product every m_secPerProduct seconds (time accumulated in "accTime") and drops the
+// product at its output point.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -43,24 +44,27 @@ public partial class Smelter : MonoBehaviour
     private void UpdateSmelter(float dt)
     {
         var zdo = m_nview.GetZDO();
-        if (GetQueueSize() == 0 || GetFuel() < m_fuelPerProduct)
+        if (GetQueueSize() == 0 || !HasFuel())
         {
             zdo.Set(ZDOVars.s_accTime, 0f);
             return;
         }
         float acc = zdo.GetFloat(ZDOVars.s_accTime, 0f) + dt;
-        while (acc >= m_secPerProduct && GetQueueSize() > 0 && GetFuel() >= m_fuelPerProduct)
+        while (acc >= m_secPerProduct && GetQueueSize() > 0 && HasFuel())
         {
             acc -= m_secPerProduct;
             string ore = GetQueuedOre();
             RemoveOneOre();
-            SetFuel(GetFuel() - m_fuelPerProduct);
+            if (m_fuelItem != null)
+                SetFuel(GetFuel() - m_fuelPerProduct);
             var conversion = GetItemConversion(ore);
             if (conversion != null && conversion.m_to != null)
                 Produce(conversion.m_to);
         }
         zdo.Set(ZDOVars.s_accTime, acc);
     }
+
+    private bool HasFuel() => m_fuelItem == null || GetFuel() >= m_fuelPerProduct;
 
     private void Produce(ItemDrop product)
     {

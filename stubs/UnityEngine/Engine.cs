@@ -16,6 +16,7 @@ namespace UnityEngine
         private static readonly List<Coroutine> coroutines = new List<Coroutine>();
         private static readonly HashSet<KeyCode> pressedNext = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> releasedNext = new HashSet<KeyCode>();
+        private static readonly HashSet<KeyCode> tapped = new HashSet<KeyCode>();
         private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
 
         /// <summary>Driver: every exception a message method or coroutine threw, as Unity would log it.</summary>
@@ -43,6 +44,8 @@ namespace UnityEngine
             }
             pressedNext.Clear();
             releasedNext.Clear();
+            releasedNext.UnionWith(tapped);
+            tapped.Clear();
 
             foreach (var behaviour in Behaviours())
                 if (!behaviour.started)
@@ -73,12 +76,12 @@ namespace UnityEngine
         /// <summary>Driver: releases a held key on the next frame.</summary>
         public static void ReleaseKey(KeyCode key) => releasedNext.Add(key);
 
-        /// <summary>Driver: presses a key for the next frame only.</summary>
+        /// <summary>Driver: presses a key for the next frame only; it is released on the frame after.</summary>
         public static void PressKey(KeyCode key)
         {
             pressedNext.Add(key);
             releasedNext.Remove(key);
-            Input.Up.Remove(key);
+            tapped.Add(key);
         }
 
         /// <summary>Driver: destroys every object and clears keys and errors. The clock (and the frame
@@ -97,6 +100,7 @@ namespace UnityEngine
             Input.Up.Clear();
             pressedNext.Clear();
             releasedNext.Clear();
+            tapped.Clear();
             Errors.Clear();
         }
 

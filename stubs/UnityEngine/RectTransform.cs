@@ -1,10 +1,41 @@
 // Stand-in for the Unity engine's RectTransform: a transform with a rectangle laid out by
-// anchors, pivot, anchored position and size relative to its parent rectangle.
+// anchors, pivot, anchored position and size relative to its parent rectangle. Its local position
+// is the anchor reference point in the parent's rectangle plus the anchored position.
 namespace UnityEngine
 {
     public sealed class RectTransform : Transform
     {
+        private float depth;
+
         public Vector2 anchoredPosition { get; set; }
+
+        public override Vector3 localPosition
+        {
+            get
+            {
+                var reference = AnchorReference;
+                return new Vector3(reference.x + anchoredPosition.x, reference.y + anchoredPosition.y, depth);
+            }
+            set
+            {
+                var reference = AnchorReference;
+                anchoredPosition = new Vector2(value.x - reference.x, value.y - reference.y);
+                depth = value.z;
+            }
+        }
+
+        /// <summary>The point between the anchors, placed by the pivot, in the parent's rectangle.</summary>
+        private Vector2 AnchorReference
+        {
+            get
+            {
+                if (!(parent is RectTransform p))
+                    return Vector2.zero;
+                var area = p.rect;
+                return new Vector2(area.x + area.width * (anchorMin.x + (anchorMax.x - anchorMin.x) * pivot.x),
+                    area.y + area.height * (anchorMin.y + (anchorMax.y - anchorMin.y) * pivot.y));
+            }
+        }
         public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);

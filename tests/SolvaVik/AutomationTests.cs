@@ -8,6 +8,7 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using Object = UnityEngine.Object;
 
 namespace SolvaVik.Tests;
 
@@ -93,17 +94,26 @@ public sealed class AutomationTests : IDisposable
     {
         using var world = new World();
         var smelter = SmelterAt(new Vector3(0f, 0f, 3f));
-        var chest = Host.SpawnChest(new Vector3(2f, 0f, 3f), 5, 2, Host.CreateItem("Coal", 10), Host.CreateItem("CopperOre", 3));
+        // A kiln burns no fuel: it turns wood into coal.
+        var kiln = Host.SpawnSmelter(new Vector3(2f, 0f, 1f), null,
+            new Smelter.ItemConversion { m_from = Host.MakeItemPrefab("Wood"), m_to = smelter.m_fuelItem });
+        kiln.m_secPerProduct = 1f;
+        var chest = Host.SpawnChest(new Vector3(2f, 0f, 3f), 5, 2, Host.CreateItem("Coal", 10), Host.CreateItem("CopperOre", 3),
+            Host.CreateItem("Wood", 3));
         world.Frames(0.1f);
         Assert.Equal(4f, smelter.GetFuel());
         Assert.Equal(2, smelter.GetQueueSize());
-        Assert.Equal(new[] { 6, 1 }, new[] { Count(chest, "coal"), Count(chest, "copperore") });
+        Assert.Equal(2, kiln.GetQueueSize());
+        Assert.Equal(new[] { 6, 1, 1 }, new[] { Count(chest, "coal"), Count(chest, "copperore"), Count(chest, "wood") });
         world.Frames(1.5f);
         Assert.Equal(4f, smelter.GetFuel());
         world.Frames(0.6f);
         Assert.Equal(8f, smelter.GetFuel());
         Assert.Equal(2, smelter.GetQueueSize());
         Assert.Equal(new[] { 2, 1 }, new[] { Count(chest, "coal"), Count(chest, "copperore") });
+        Assert.Equal(0, kiln.GetQueueSize());
+        Assert.Equal(2, Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
+            .Where(d => d.m_itemData.m_shared.m_name == "$item_coal").Sum(d => d.m_itemData.m_stack));
     }
 
     [Fact]

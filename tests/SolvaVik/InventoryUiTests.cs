@@ -38,6 +38,9 @@ public class InventoryUiTests
         Transform slots = gui.m_player.Find(Panel + "/Slots");
         Assert.True(slots.gameObject.activeInHierarchy);
         Assert.Equal(11, slots.childCount);
+        // The panel clears the weight readout (60 wide at x 330 in the 640-wide window, so it ends
+        // 40 past the window's right edge) by 12.
+        Assert.Equal(52f, ((RectTransform)slots.parent).anchoredPosition.x);
         var blue = new Color(0.28f, 0.43f, 0.58f, 0.92f);
         var brown = new Color(0.30f, 0.22f, 0.15f, 0.94f);
         foreach (var (slot, x, y, label, tint) in new[] { (0, 12f, -14f, "Head", blue), (6, 12f, -458f, "Trinket", blue),

@@ -11,8 +11,12 @@ using ItemType = ItemDrop.ItemData.ItemType;
 
 namespace SolvaVik.Tests;
 
-public class QuickStackTests
+public sealed class QuickStackTests : IDisposable
 {
+    // The hotkey test binds another key in the settings file; every test starts from the defaults.
+    public QuickStackTests() => World.ResetSettings();
+    public void Dispose() => World.ResetSettings();
+
     private const string RequestRpc = "RHQOL_ChestAccessRequest_v1", ReplyRpc = "RHQOL_ChestAccessReply_v1";
 
     private static void Prefabs()
@@ -87,6 +91,16 @@ public class QuickStackTests
         Assert.Equal(10, Count(player, "Wood"));
         world.Frames(0.5f);
         PressP();
+        Assert.Equal(0, Count(player, "Wood"));
+
+        // A key bound in the settings file replaces P.
+        World.SetSetting("2 - Safe Quick Stack", "Hotkey", "K");
+        Give(player, "Wood", 10);
+        world.Frames(0.5f);
+        PressP();
+        Assert.Equal(10, Count(player, "Wood"));
+        Engine.PressKey(KeyCode.K);
+        world.Frames(0.1f);
         Assert.Equal(0, Count(player, "Wood"));
         Assert.Empty(Engine.Errors);
     }
