@@ -27,8 +27,6 @@ public partial class Character : MonoBehaviour
 
     public SEMan GetSEMan() => m_seman;
 
-    public ZNetView GetNView() => m_nview;
-
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
 
     public bool IsOwner() => m_nview != null && m_nview.IsValid() && m_nview.IsOwner();

@@ -108,7 +108,7 @@ public partial class Container : MonoBehaviour
                 break;
         }
         if (allowed && m_checkGuardStone)
-            allowed = PrivateArea.HasAccess(transform.position, 0f, playerID, false, false);
+            allowed = PrivateArea.HasAccess(transform.position, 0f, playerID, false);
         return allowed;
     }
 

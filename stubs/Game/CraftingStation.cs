@@ -10,15 +10,10 @@ public partial class CraftingStation : MonoBehaviour
 {
     public string m_name = "";
     public Sprite m_icon;
-    public float m_discoverRange = 4f;
     public float m_rangeBuild = 10f;
-    public bool m_craftRequireRoof = true;
-    public bool m_craftRequireFire = true;
     public float m_useDistance = 2f;
     public bool m_canRepair = true;
     public bool m_upgrader;
-    public EffectList m_craftItemEffects = new EffectList();
-    public EffectList m_craftItemDoneEffects = new EffectList();
     public EffectList m_repairItemDoneEffects = new EffectList();
     public List<GameObject> m_attachedExtensions = new List<GameObject>();
 
@@ -41,8 +36,6 @@ public partial class CraftingStation : MonoBehaviour
     /// station always counts as covered and lit).</summary>
     public bool CheckUsable(Player player, bool showMessage) => this && isActiveAndEnabled && player != null;
 
-    public bool InUseDistance(Humanoid human) => Vector3.Distance(human.transform.position, transform.position) < m_useDistance;
-
     public static bool HaveBuildStationInRange(string name, Vector3 point) => FindClosestStationInRange(name, point, 0f) != null;
 
     /// <summary>The nearest live station of that name whose build range (or the given range,
@@ -57,25 +50,6 @@ public partial class CraftingStation : MonoBehaviour
                 continue;
             float distance = Vector3.Distance(station.transform.position, point);
             if (distance <= Math.Max(range, station.m_rangeBuild) && distance < bestDistance)
-            {
-                best = station;
-                bestDistance = distance;
-            }
-        }
-        return best;
-    }
-
-    /// <summary>The nearest live station whose use distance covers the point.</summary>
-    public static CraftingStation GetCraftingStation(Vector3 point)
-    {
-        CraftingStation best = null;
-        float bestDistance = float.MaxValue;
-        foreach (CraftingStation station in Instances)
-        {
-            if (!station || !station.isActiveAndEnabled)
-                continue;
-            float distance = Vector3.Distance(station.transform.position, point);
-            if (distance <= station.m_useDistance && distance < bestDistance)
             {
                 best = station;
                 bestDistance = distance;

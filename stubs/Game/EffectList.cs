@@ -15,14 +15,6 @@ public partial class EffectList
     /// <summary>Where Create was last called.</summary>
     public Vector3 m_lastCreatePosition;
 
-    public bool HasEffects()
-    {
-        foreach (EffectData effect in m_effectPrefabs)
-            if (effect != null && effect.m_enabled && effect.m_prefab)
-                return true;
-        return false;
-    }
-
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
     {
         m_createCount++;

@@ -46,8 +46,6 @@ namespace Valheim.UI
 
         public string GetName() => m_name;
 
-        public bool HasInteraction() => m_action != null;
-
         /// <summary>Runs the element's interaction; false when it has none.</summary>
         public bool Interact() => m_action != null && m_action();
 

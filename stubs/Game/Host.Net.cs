@@ -51,13 +51,6 @@ public static partial class Host
     /// <summary>Driver: forgets the recorded calls.</summary>
     public static void ClearOutbox() => ZRoutedRpc.s_outbox.Clear();
 
-    /// <summary>Driver: registers a networked prefab that ZNetScene serves by name and hash.</summary>
-    public static GameObject RegisterPrefab(GameObject prefab)
-    {
-        ZNetScene.AddPrefab(prefab);
-        return prefab;
-    }
-
     /// <summary>Driver: a new, registered prefab with the given components, built under the
     /// inactive prefab holder so none of them wakes until the prefab is instantiated.</summary>
     public static GameObject NewPrefab(string name, params Type[] components)

@@ -57,9 +57,6 @@ public partial class Hud : MonoBehaviour
 
     public static bool InRadial() => instance && instance.m_radialMenu && instance.m_radialMenu.activeSelf;
 
-    /// <summary>Opens (true) or closes (false) the radial menu.</summary>
-    public void SetRadialOpen(bool open) => SetActive(m_radialMenu, open);
-
     public void TogglePieceSelection()
     {
         SetActive(m_pieceSelectionWindow, !(m_pieceSelectionWindow && m_pieceSelectionWindow.activeSelf));

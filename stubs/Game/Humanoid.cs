@@ -51,8 +51,6 @@ public partial class Humanoid : Character
 
     public ItemDrop.ItemData GetTrinketItem() => m_trinketItem;
 
-    public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;
-
     public static bool IsEquipable(ItemDrop.ItemData item)
     {
         if (item == null || item.m_shared == null)

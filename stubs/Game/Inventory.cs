@@ -14,7 +14,6 @@ public partial class Inventory
     private const int CurrentVersion = (int)Version.Item.Current;
 
     private string m_name;
-    private Sprite m_bkg;
     private int m_width = 4;
     private int m_height = 4;
     private List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
@@ -25,14 +24,11 @@ public partial class Inventory
     public Inventory(string name, Sprite bkg, int w, int h)
     {
         m_name = name;
-        m_bkg = bkg;
         m_width = w;
         m_height = h;
     }
 
     public string GetName() => m_name;
-    public void SetName(string name) => m_name = name;
-    public Sprite GetBkg() => m_bkg;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
@@ -45,9 +41,6 @@ public partial class Inventory
         Changed();
     }
     public int NrOfItems() => m_inventory.Count;
-
-    /// <summary>Driver: marks the inventory as temporary (an inventory the game builds and throws away).</summary>
-    public void SetTemporary(bool temporary) => m_temoraryInventory = temporary;
 
     private static bool SameKind(ItemDrop.ItemData a, ItemDrop.ItemData b) =>
         a.m_shared.m_name == b.m_shared.m_name && a.m_quality == b.m_quality && a.m_worldLevel == b.m_worldLevel;
@@ -266,13 +259,6 @@ public partial class Inventory
         return true;
     }
 
-    /// <summary>Moves every item of another inventory that fits into this one.</summary>
-    public void MoveAll(Inventory fromInventory)
-    {
-        foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>(fromInventory.GetAllItems()))
-            MoveItemToThis(fromInventory, item);
-    }
-
     // ---- removing ----
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -320,8 +306,6 @@ public partial class Inventory
         Changed();
     }
 
-    public bool RemoveOneItem(ItemDrop.ItemData item) => RemoveItem(item, 1);
-
     public void RemoveAll()
     {
         m_inventory.Clear();
@@ -352,8 +336,6 @@ public partial class Inventory
         return null;
     }
 
-    public bool HaveItem(string name, bool matchWorldLevel = true) => CountItems(name, -1, matchWorldLevel) > 0;
-
     /// <summary>How many of the named item the inventory holds (quality 0 or more matches that
     /// quality; matchWorldLevel counts only items at or above the world's level).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -372,8 +354,6 @@ public partial class Inventory
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool HaveEmptySlot() => m_inventory.Count < m_width * m_height;
-
-    public float SlotsUsedPercentage() => m_width * m_height == 0 ? 0f : (float)m_inventory.Count / (m_width * m_height) * 100f;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetTotalWeight() => m_totalWeight;
@@ -405,15 +385,6 @@ public partial class Inventory
         foreach (ItemDrop.ItemData item in m_inventory)
             if (item.m_shared.m_useDurability && item.m_durability < item.GetMaxDurability())
                 worn.Add(item);
-    }
-
-    public List<ItemDrop.ItemData> GetEquippedItems()
-    {
-        var list = new List<ItemDrop.ItemData>();
-        foreach (ItemDrop.ItemData item in m_inventory)
-            if (item.m_equipped)
-                list.Add(item);
-        return list;
     }
 
     /// <summary>True when a stack of one of the required resources was marked as cheated.</summary>

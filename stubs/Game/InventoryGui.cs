@@ -50,7 +50,6 @@ public partial class InventoryGui : MonoBehaviour
     public float m_playerPanelChrome = 40f;
 
     private bool m_visible;
-    private int m_activeGroup = 1;
     private bool m_craftTab = true;
     private int m_inventoryRows = -1;
     private Container m_currentContainer;
@@ -91,8 +90,6 @@ public partial class InventoryGui : MonoBehaviour
     public static bool IsVisible() => instance && instance.m_visible;
 
     public bool IsContainerOpen() => m_currentContainer != null;
-
-    public int GetActiveGroup() => m_activeGroup;
 
     private void SetPanelsActive(bool player, bool container)
     {
@@ -179,7 +176,6 @@ public partial class InventoryGui : MonoBehaviour
         m_currentContainer = container;
         if (container != null && !container.IsInUse())
             container.SetInUse(true);
-        m_activeGroup = activeGroup;
         m_visible = true;
         SetPanelsActive(true, container != null);
         m_inventoryRows = player.GetInventory().GetHeight();
@@ -227,18 +223,6 @@ public partial class InventoryGui : MonoBehaviour
 
     // ----- Crafting -----
 
-    public void OnTabCraftPressed()
-    {
-        m_craftTab = true;
-        UpdateCraftingPanel(false);
-    }
-
-    public void OnTabUpgradePressed()
-    {
-        m_craftTab = false;
-        UpdateCraftingPanel(false);
-    }
-
     /// <summary>Sets the number of items one craft makes (1 = a single craft).</summary>
     public void SetMultiCraftAmount(int amount)
     {
@@ -248,8 +232,6 @@ public partial class InventoryGui : MonoBehaviour
     }
 
     public List<RecipeDataPair> GetAvailableRecipes() => new List<RecipeDataPair>(m_availableRecipes);
-
-    public bool InCraftTab() => m_craftTab;
 
     public bool IsCrafting() => m_craftTimer >= 0f;
 
@@ -599,20 +581,6 @@ public partial class InventoryGui : MonoBehaviour
         TombStone tombStone = from.NrOfItems() == 0 ? m_currentContainer.GetComponent<TombStone>() : null;
         if (tombStone)
             tombStone.OnTakeAllSuccess();
-        UpdateCraftingPanel(false);
-    }
-
-    /// <summary>Moves every carried stack that the open container already holds into it.</summary>
-    public void OnStackAll()
-    {
-        Player player = Player.m_localPlayer;
-        if (!player || player.IsTeleporting() || m_currentContainer == null)
-            return;
-        SetupDragItem(null, null, 1);
-        Inventory to = m_currentContainer.GetInventory();
-        foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>(player.GetInventory().GetAllItems()))
-            if (!item.m_equipped && to.GetAllItems().Exists(held => held.m_shared.m_name == item.m_shared.m_name))
-                MoveItem(player.GetInventory(), to, item);
         UpdateCraftingPanel(false);
     }
 

@@ -12,8 +12,6 @@ using Object = UnityEngine.Object;
 public partial class ItemDrop : MonoBehaviour
 {
     public ItemDrop.ItemData m_itemData = new ItemDrop.ItemData();
-    public bool m_autoPickup = true;
-    public bool m_autoDestroy = true;
     public static float m_autoPickupDelay = 0.5f;
 
     private static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
@@ -37,7 +35,6 @@ public partial class ItemDrop : MonoBehaviour
         if (!m_nview || !m_nview.IsValid())
             return;
         m_nview.Register("RPC_RequestOwn", RPC_RequestOwn);
-        m_nview.Register("RPC_MakePickup", RPC_MakePickup);
         ZDO zdo = m_nview.GetZDO();
         if (m_nview.IsOwner() && zdo.GetLong(ZDOVars.s_spawnTime, 0L) == 0L)
             zdo.Set(ZDOVars.s_spawnTime, ZNet.instance ? ZNet.instance.GetTime().Ticks : DateTime.Now.Ticks);
@@ -87,44 +84,6 @@ public partial class ItemDrop : MonoBehaviour
     {
         if (m_nview.IsOwner())
             m_nview.GetZDO().SetOwner(sender);
-    }
-
-    /// <summary>Removes the drop from the world once its item was taken (by the owner, or by asking it).</summary>
-    public void Pickup(Humanoid character)
-    {
-        if (!m_nview || !m_nview.IsValid())
-        {
-            Object.Destroy(gameObject);
-            return;
-        }
-        if (m_nview.IsOwner())
-            m_nview.Destroy();
-        else
-            m_nview.InvokeRPC("RPC_MakePickup");
-    }
-
-    private void RPC_MakePickup(long sender)
-    {
-        if (m_nview.IsOwner())
-            m_nview.Destroy();
-    }
-
-    /// <summary>Takes one item off the stack; the drop disappears when the stack is empty.</summary>
-    public bool RemoveOne()
-    {
-        if (m_nview && m_nview.IsValid() && !m_nview.IsOwner())
-            return false;
-        m_itemData.m_stack--;
-        if (m_itemData.m_stack > 0)
-        {
-            Save();
-            return true;
-        }
-        if (m_nview && m_nview.IsValid())
-            m_nview.Destroy();
-        else
-            Object.Destroy(gameObject);
-        return true;
     }
 
     /// <summary>Writes this drop's item into its ZDO (owner only).</summary>
@@ -212,7 +171,6 @@ public partial class ItemDrop : MonoBehaviour
         public Vector2i m_gridPos;
         public Dictionary<string, string> m_customData = new Dictionary<string, string>();
         public GameObject m_dropPrefab;
-        public float m_lastAttackTime;
 
         /// <summary>A copy with its own custom data; the shared data and drop prefab stay shared.</summary>
         public ItemDrop.ItemData Clone()
@@ -236,32 +194,17 @@ public partial class ItemDrop : MonoBehaviour
             }
         }
 
-        public bool IsWeapon() =>
-            m_shared.m_itemType == ItemType.OneHandedWeapon || m_shared.m_itemType == ItemType.Bow ||
-            m_shared.m_itemType == ItemType.TwoHandedWeapon || m_shared.m_itemType == ItemType.TwoHandedWeaponLeft ||
-            m_shared.m_itemType == ItemType.Torch || m_shared.m_itemType == ItemType.Attach_Atgeir;
-
         public bool IsTwoHanded() =>
             m_shared.m_itemType == ItemType.TwoHandedWeapon || m_shared.m_itemType == ItemType.TwoHandedWeaponLeft ||
             m_shared.m_itemType == ItemType.Bow || m_shared.m_itemType == ItemType.Attach_Atgeir;
-
-        public bool IsEquipped() => m_equipped;
 
         public float GetMaxDurability() => GetMaxDurability(m_quality);
 
         public float GetMaxDurability(int quality) =>
             m_shared.m_maxDurability + Math.Max(0, quality - 1) * m_shared.m_durabilityPerLevel;
 
-        public float GetDurabilityPercentage()
-        {
-            float max = GetMaxDurability();
-            return max <= 0f ? 1f : Mathf.Clamp01(m_durability / max);
-        }
-
         /// <summary>Weight of the whole stack.</summary>
         public float GetWeight(int stackOverride = -1) => m_shared.m_weight * (stackOverride >= 0 ? stackOverride : m_stack);
-
-        public float GetNonStackedWeight() => m_shared.m_weight;
 
         /// <summary>The prefab hash that identifies this item's kind in a save.</summary>
         public int GetPrefabHash()
@@ -359,27 +302,16 @@ public partial class ItemDrop : MonoBehaviour
             public int m_maxStackSize = 1;
             public int m_maxQuality = 1;
             public float m_weight = 1f;
-            public int m_value;
             public bool m_teleportable = true;
-            public bool m_questItem;
             public bool m_useDurability;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
             public bool m_canBeReparied = true;
-            public bool m_destroyBroken = true;
-            public int m_variants;
             public float m_food;
             public float m_foodStamina;
             public float m_foodEitr;
             public float m_foodBurnTime;
-            public float m_foodRegen;
             public StatusEffect m_equipStatusEffect;
-            public StatusEffect m_setStatusEffect;
-            public StatusEffect m_consumeStatusEffect;
-            public string m_setName = "";
-            public int m_setSize;
-            public float m_armor;
-            public float m_armorPerLevel;
             public string m_dlc = "";
         }
     }

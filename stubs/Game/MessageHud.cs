@@ -82,9 +82,6 @@ public partial class MessageHud : MonoBehaviour
         m_shown.Add(message);
     }
 
-    /// <summary>The centre text now showing ("" when none).</summary>
-    public string GetCenterText() => m_centerTimer > 0f && m_messageCenterText ? m_messageCenterText.text : "";
-
     /// <summary>Driver: forgets every message shown and queued.</summary>
     public void ClearMessages()
     {

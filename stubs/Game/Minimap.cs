@@ -219,13 +219,4 @@ public partial class Minimap : MonoBehaviour
             pin.m_NamePinData.PinNameText = null;
         }
     }
-
-    /// <summary>Driver: removes every pin.</summary>
-    public void ClearPins()
-    {
-        foreach (PinData pin in m_pins)
-            DestroyPinVisuals(pin);
-        m_pins.Clear();
-        m_removedPins.Clear();
-    }
 }

@@ -50,18 +50,6 @@ public partial class ObjectDB : MonoBehaviour
         return null;
     }
 
-    /// <summary>The prefab whose item has the given shared (token) name, such as "$item_wood".</summary>
-    public GameObject GetItemPrefabBySharedName(string sharedName)
-    {
-        foreach (GameObject item in m_items)
-        {
-            ItemDrop drop = item ? item.GetComponent<ItemDrop>() : null;
-            if (drop != null && drop.m_itemData.m_shared.m_name == sharedName)
-                return item;
-        }
-        return null;
-    }
-
     public List<ItemDrop> GetAllItems(ItemDrop.ItemData.ItemType type, string startWith)
     {
         var list = new List<ItemDrop>();

@@ -1,7 +1,6 @@
 // Stand-in for the game's Piece: a buildable world object (name, build cost m_resources, the
 // station it needs) and its creator kept in its ZDO; Requirement is one resource of a cost
 // (item, amount, amount per extra quality level, recovered on deconstruction).
-using System;
 using System.Collections.Generic;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -16,9 +15,7 @@ public partial class Piece : MonoBehaviour
     public CraftingStation m_craftingStation;
     public bool m_repairPiece;
     public bool m_canBeRemoved = true;
-    public bool m_isUpgrade;
     public string m_dlc = "";
-    public EffectList m_placeEffect = new EffectList();
 
     private static readonly List<Piece> s_allPieces = new List<Piece>();
     private ZNetView m_nview;
@@ -52,30 +49,8 @@ public partial class Piece : MonoBehaviour
         return m_creator;
     }
 
-    public bool IsPlacedByPlayer() => GetCreator() != 0L;
-
-    public bool IsCreator() => Player.m_localPlayer && GetCreator() == Player.m_localPlayer.GetPlayerID();
-
     /// <summary>The global key under which building costs nothing.</summary>
     public string FreeBuildKey() => GlobalKeys.NoCost.ToString();
-
-    /// <summary>Drops the recoverable resources of the piece at its position.</summary>
-    public void DropResources()
-    {
-        foreach (Piece.Requirement req in m_resources)
-        {
-            if (req == null || req.m_resItem == null || !req.m_recover)
-                continue;
-            int amount = req.m_amount;
-            ItemDrop.ItemData item = req.m_resItem.m_itemData;
-            while (amount > 0)
-            {
-                int stack = Math.Min(amount, Math.Max(1, item.m_shared.m_maxStackSize));
-                ItemDrop.DropItem(item, stack, transform.position + Vector3.up, Quaternion.identity);
-                amount -= stack;
-            }
-        }
-    }
 
     public partial class Requirement
     {

@@ -40,9 +40,6 @@ public partial class Player : Humanoid
     private float m_placePressedTime = -9999f;
     private float m_lastToolUseTime;
 
-    // Crafting.
-    private CraftingStation m_currentStation;
-
     // Teleport.
     private bool m_teleporting;
     private bool m_teleportMoved;
@@ -107,17 +104,7 @@ public partial class Player : Humanoid
             Object.Destroy(m_placementGhost);
     }
 
-    public static List<Player> GetAllPlayers() => s_players;
-
     internal static void ClearPlayers() => s_players.Clear();
-
-    public static Player GetPlayer(long playerID)
-    {
-        foreach (var player in s_players)
-            if (player && player.GetPlayerID() == playerID)
-                return player;
-        return null;
-    }
 
     // ---------------------------------------------------------------- identity and key values
 
@@ -141,8 +128,6 @@ public partial class Player : Humanoid
     public void AddUniqueKeyValue(string key, string value) => m_customData[key] = value;
 
     public bool TryGetUniqueKeyValue(string key, out string value) => m_customData.TryGetValue(key, out value);
-
-    public bool RemoveUniqueKeyValue(string key) => m_customData.Remove(key);
 
     // ---------------------------------------------------------------- frame update
 
@@ -605,12 +590,9 @@ public partial class Player : Humanoid
         return null;
     }
 
-    /// <summary>The station the player last used while it stays in range, else the nearest station
-    /// in range.</summary>
+    /// <summary>The nearest station in range.</summary>
     public CraftingStation GetCurrentCraftingStation()
     {
-        if (m_currentStation && Vector3.Distance(m_currentStation.transform.position, transform.position) <= m_currentStation.m_useDistance)
-            return m_currentStation;
         CraftingStation best = null;
         float bestDistance = float.MaxValue;
         foreach (var station in CraftingStation.Instances)
@@ -626,8 +608,6 @@ public partial class Player : Humanoid
         }
         return best;
     }
-
-    public void SetCraftingStation(CraftingStation station) => m_currentStation = station;
 
     // ---------------------------------------------------------------- teleport
 

@@ -18,7 +18,6 @@ public partial class PrivateArea : MonoBehaviour
 
     private ZNetView m_nview;
     private Piece m_piece;
-    private float m_lastFlashTime = -1f;
 
     private void Awake()
     {
@@ -59,9 +58,6 @@ public partial class PrivateArea : MonoBehaviour
     }
 
     private bool HaveAccess(long playerID) => playerID != 0L && (GetCreator() == playerID || IsPermitted(playerID));
-
-    /// <summary>The last time this ward flashed its shield at someone it denied (-1 if never).</summary>
-    public float GetLastFlashTime() => m_lastFlashTime;
 
     private List<long> GetPermitted()
     {
@@ -141,27 +137,24 @@ public partial class PrivateArea : MonoBehaviour
     }
 
     /// <summary>False when the point lies in an enabled ward that does not admit the local player
-    /// (with wardCheck, in any ward that does not admit them); with flash, the denying wards flash.</summary>
+    /// (with wardCheck, in any ward that does not admit them). Nothing is drawn, so flash changes nothing.</summary>
     public static bool CheckAccess(Vector3 point, float radius, bool flash, bool wardCheck)
     {
         long id = Player.m_localPlayer ? Player.m_localPlayer.GetPlayerID() : 0L;
-        return HasAccess(point, radius, id, flash, wardCheck);
+        return HasAccess(point, radius, id, wardCheck);
     }
 
     /// <summary>The same rule for a given player.</summary>
-    internal static bool HasAccess(Vector3 point, float radius, long playerID, bool flash, bool wardCheck = false)
+    internal static bool HasAccess(Vector3 point, float radius, long playerID, bool wardCheck = false)
     {
-        bool allowed = true;
         foreach (var area in m_allAreas.ToArray())
         {
             if (!area || !area.m_nview || !area.m_nview.IsValid() || !area.IsInside(point, radius))
                 continue;
             if (!wardCheck && !area.IsEnabled() || area.HaveAccess(playerID))
                 continue;
-            allowed = false;
-            if (flash)
-                area.m_lastFlashTime = Time.time;
+            return false;
         }
-        return allowed;
+        return true;
     }
 }

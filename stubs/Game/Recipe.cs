@@ -10,14 +10,11 @@ public partial class Recipe : Object
     public ItemDrop m_item;
     public int m_amount = 1;
     public bool m_enabled = true;
-    public float m_qualityResultAmountMultiplier = 1f;
     public CraftingStation m_craftingStation;
     public CraftingStation m_repairStation;
     public int m_minStationLevel = 1;
     public bool m_requireOnlyOneIngredient;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
-
-    public CraftingStation GetRequiredStation(int quality) => m_craftingStation;
 
     /// <summary>The station level needed for the given quality: the minimum level plus one per
     /// quality step above 1.</summary>

@@ -60,12 +60,6 @@ public partial class SEMan
         return true;
     }
 
-    public void RemoveAllStatusEffects(bool quiet = false)
-    {
-        foreach (StatusEffect effect in new List<StatusEffect>(m_statusEffects))
-            RemoveStatusEffect(effect.NameHash(), quiet);
-    }
-
     public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash);
 
     public StatusEffect GetStatusEffect(int nameHash)

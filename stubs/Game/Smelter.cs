@@ -3,7 +3,6 @@
 // fuel (a station without a fuel item, such as a kiln, needs none) it turns the first queued ore
 // into its product every m_secPerProduct seconds (time accumulated in "accTime") and drops the
 // product at its output point.
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -122,34 +121,6 @@ public partial class Smelter : MonoBehaviour
         zdo.Set(ZDOVars.s_queued, queued - 1);
         if (queued == 1)
             zdo.Set(ZDOVars.s_cheatedQueued, false);
-    }
-
-    /// <summary>Puts one of the user's ore into the queue (through the ZDO's owner).</summary>
-    public bool OnAddOre(Humanoid user, ItemDrop.ItemData item)
-    {
-        if (!user || item == null || !m_nview || !m_nview.IsValid())
-            return false;
-        string prefab = item.m_dropPrefab ? item.m_dropPrefab.name : item.m_shared.m_name;
-        if (!IsItemAllowed(prefab) || GetQueueSize() >= m_maxOre)
-            return false;
-        var inventory = user.GetInventory();
-        if (inventory == null || !inventory.RemoveItem(item, 1))
-            return false;
-        m_nview.InvokeRPC(m_nview.GetZDO().GetOwner(), "AddOre", prefab);
-        return true;
-    }
-
-    /// <summary>Puts one of the user's fuel items in (through the ZDO's owner).</summary>
-    public bool OnAddFuel(Humanoid user, ItemDrop.ItemData item)
-    {
-        if (!user || item == null || m_fuelItem == null || !m_nview || !m_nview.IsValid() ||
-            item.m_shared.m_name != m_fuelItem.m_itemData.m_shared.m_name || Math.Ceiling(GetFuel()) >= m_maxFuel)
-            return false;
-        var inventory = user.GetInventory();
-        if (inventory == null || !inventory.RemoveItem(item, 1))
-            return false;
-        m_nview.InvokeRPC(m_nview.GetZDO().GetOwner(), "AddFuel", item.m_cheated);
-        return true;
     }
 
     private void RPC_AddOre(long sender, string name)

@@ -38,9 +38,6 @@ public partial class StatusEffect : Object
     }
 
     public void ResetTime() => m_time = 0f;
-    public float GetDuration() => m_time;
-    public float GetRemaningTime() => m_ttl - m_time;
-    public Character GetCharacter() => m_character;
 
     /// <summary>A new copy of this effect (the instance a character holds), with the same name.</summary>
     public StatusEffect Clone()

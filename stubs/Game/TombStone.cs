@@ -53,8 +53,6 @@ public partial class TombStone : MonoBehaviour
 
     public long GetOwner() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_owner, 0L) : 0L;
 
-    public string GetOwnerName() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetString(ZDOVars.s_ownerName, "") : "";
-
     /// <summary>True when the local player owns this grave.</summary>
     public bool IsOwner()
     {

@@ -8,6 +8,4 @@ public partial class Version
     {
         Current = 110,
     }
-
-    public static Version.Item CurrentItemVersion => Version.Item.Current;
 }

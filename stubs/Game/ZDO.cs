@@ -104,9 +104,6 @@ public partial class ZDO
     /// <summary>The first owner of a new ZDO (not a hand-over).</summary>
     internal void InitOwner(long uid) => m_owner = uid;
 
-    /// <summary>Takes ownership for this machine.</summary>
-    public void SetLocal() => SetOwner(ZDOMan.GetSessionID());
-
     // ---- typed values, int keys
 
     private void Store<T>(Dictionary<int, T> map, int hash, T value)
@@ -154,16 +151,6 @@ public partial class ZDO
     public bool GetInt(int hash, out int value) => m_ints.TryGetValue(hash, out value);
     public bool GetLong(int hash, out long value) => m_longs.TryGetValue(hash, out value);
     public bool GetString(int hash, out string value) => m_strings.TryGetValue(hash, out value);
-
-    /// <summary>Removes a value of any type stored under the hash.</summary>
-    public bool RemoveValue(int hash)
-    {
-        bool removed = m_floats.Remove(hash) | m_vec3.Remove(hash) | m_quats.Remove(hash) | m_ints.Remove(hash)
-            | m_longs.Remove(hash) | m_strings.Remove(hash) | m_byteArrays.Remove(hash);
-        if (removed)
-            IncreaseDataRevision();
-        return removed;
-    }
 
     // ---- typed values, string keys
 

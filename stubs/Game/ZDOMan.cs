@@ -94,8 +94,6 @@ public partial class ZDOMan
     /// <summary>Every ZDO this machine knows, in id order of creation.</summary>
     public List<ZDO> GetAllZDOs() => new List<ZDO>(m_objectsByID.Values);
 
-    public int NrOfObjects() => m_objectsByID.Count;
-
     /// <summary>Destroys a ZDO this machine owns: it leaves the table, becomes invalid, and its
     /// live object (if any) is destroyed.</summary>
     public void DestroyZDO(ZDO zdo)

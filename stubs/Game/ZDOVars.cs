@@ -17,7 +17,6 @@ public static partial class ZDOVars
     public static int s_ownerName = "ownerName".GetStableHashCode();
     public static int s_piece = "piece".GetStableHashCode();
     public static int s_playerID = "playerID".GetStableHashCode();
-    public static int s_playerName = "playerName".GetStableHashCode();
     public static int s_queued = "queued".GetStableHashCode();
     public static int s_spawnPoint = "spawnPoint".GetStableHashCode();
     public static int s_spawnTime = "spawnTime".GetStableHashCode();
@@ -29,18 +28,8 @@ public static partial class ZDOVars
     public static int s_content = "content".GetStableHashCode();
     public static int s_startTime = "startTime".GetStableHashCode();
     public static int s_accTime = "accTime".GetStableHashCode();
-    public static int s_bakeTimer = "bakeTimer".GetStableHashCode();
     public static int s_spawnAmount = "spawnAmount".GetStableHashCode();
     public static int s_timeOfDeath = "timeOfDeath".GetStableHashCode();
-    public static int s_stack = "stack".GetStableHashCode();
-    public static int s_quality = "quality".GetStableHashCode();
-    public static int s_durability = "durability".GetStableHashCode();
-    public static int s_variant = "variant".GetStableHashCode();
-    public static int s_crafterID = "crafterID".GetStableHashCode();
-    public static int s_crafterName = "crafterName".GetStableHashCode();
-    public static int s_worldLevel = "worldLevel".GetStableHashCode();
-    public static int s_pickedUp = "pickedUp".GetStableHashCode();
-    public static int s_user = "user".GetStableHashCode();
     public static int s_permitted = "permitted".GetStableHashCode();
     public static int s_enabled = "enabled".GetStableHashCode();
 }

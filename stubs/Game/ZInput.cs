@@ -1,7 +1,7 @@
 // Stand-in for the game's ZInput: named buttons ("Attack", "Inventory", "Hotbar1"...) bound to
 // keyboard keys. A button is down while its key is held (UnityEngine.Input) or while the driver
 // holds it by name; ResetButtonStatus clears a button for the rest of the frame, so later readers
-// in that frame see it neither held, pressed nor released.
+// in that frame see it neither held nor pressed.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -22,7 +22,6 @@ public partial class ZInput
     public static ZInput instance { get; private set; }
 
     private readonly Dictionary<string, ButtonDef> m_buttonDefs = new Dictionary<string, ButtonDef>();
-    public bool m_gamepadActive;
 
     public ZInput()
     {
@@ -104,14 +103,6 @@ public partial class ZInput
         return def.m_heldFrom == Time.frameCount || Key(def, out KeyCode key) && Input.GetKeyDown(key);
     }
 
-    public static bool GetButtonUp(string name)
-    {
-        ButtonDef def = Def(name, false);
-        if (def == null || Cleared(def))
-            return false;
-        return def.m_releasedAt == Time.frameCount || Key(def, out KeyCode key) && Input.GetKeyUp(key);
-    }
-
     /// <summary>Clears the button for the rest of this frame.</summary>
     public static void ResetButtonStatus(string name)
     {
@@ -119,10 +110,6 @@ public partial class ZInput
         if (def != null)
             def.m_resetFrame = Time.frameCount;
     }
-
-    public static bool IsGamepadActive() => instance != null && instance.m_gamepadActive;
-
-    public static bool IsNonClassicFunctionality() => false;
 
     /// <summary>Driver: the button goes down on the next frame and stays down until released.</summary>
     public static void HoldButton(string name)

@@ -1,6 +1,6 @@
 // Stand-in for the game's ZNet: the network session of this machine -- offline (single player),
 // a server (dedicated or hosting) or a client of one server -- with this machine's uid, the list
-// of connected peers, the world's name and uid, and the network clock.
+// of connected peers, the world's uid, and the network clock.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -12,7 +12,6 @@ public partial class ZNet : MonoBehaviour
     internal bool m_isDedicated;
     internal bool m_openServer;
     internal long m_uid;
-    public string m_worldName = "World";
     public long m_worldUID = 1L;
     /// <summary>Network time in seconds at Time.time == 0; GetTime is this plus Time.time.</summary>
     public double m_netTimeOffset;
@@ -23,14 +22,6 @@ public partial class ZNet : MonoBehaviour
     public static bool IsSinglePlayer => instance && instance.m_isServer && !instance.m_openServer;
 
     public List<ZNetPeer> GetPeers() => m_peers;
-
-    public List<ZNetPeer> GetConnectedPeers() => m_peers.FindAll(p => p.IsReady());
-
-    public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
-
-    public ZNetPeer GetPeerByPlayerName(string name) => m_peers.Find(p => p.m_playerName == name);
-
-    public int GetNrOfPlayers() => m_peers.Count + (m_isDedicated ? 0 : 1);
 
     /// <summary>On a client, the peer that is the server; null on a server or offline.</summary>
     public ZNetPeer GetServerPeer()
@@ -44,7 +35,6 @@ public partial class ZNet : MonoBehaviour
     public bool IsDedicated() => m_isDedicated;
     public long GetUID() => m_uid;
     public long GetWorldUID() => m_worldUID;
-    public string GetWorldName() => m_worldName;
 
     public double GetTimeSeconds() => m_netTimeOffset + Time.time;
 

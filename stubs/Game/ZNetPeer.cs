@@ -1,6 +1,5 @@
 // Stand-in for the game's ZNetPeer: a connected machine as this one sees it -- its uid, player
-// name, character ZDO, reference position, whether it is the server, and whether its handshake
-// is done (IsReady).
+// name, character ZDO, whether it is the server, and whether its handshake is done (IsReady).
 using System;
 using UnityEngine;
 
@@ -10,7 +9,6 @@ public partial class ZNetPeer
     public ZDOID m_characterID = ZDOID.None;
     public string m_playerName = "";
     public bool m_server;
-    public Vector3 m_refPos;
     public bool m_ready = true;
 
     public ZNetPeer()
@@ -25,8 +23,6 @@ public partial class ZNetPeer
     }
 
     public bool IsReady() => m_ready && m_uid != 0L;
-
-    public Vector3 GetRefPos() => m_refPos;
 
     public override string ToString() => "peer " + m_uid + " (" + m_playerName + ")";
 }

@@ -16,19 +16,6 @@ public partial class ZNetScene : MonoBehaviour
 
     public static ZNetScene instance { get; internal set; }
 
-    /// <summary>The registered prefabs.</summary>
-    public List<GameObject> m_prefabs
-    {
-        get
-        {
-            var list = new List<GameObject>();
-            foreach (GameObject prefab in s_namedPrefabs.Values)
-                if (prefab)
-                    list.Add(prefab);
-            return list;
-        }
-    }
-
     /// <summary>An object's prefab name: its name without the "(Clone)" suffixes Instantiate adds.</summary>
     public static string GetPrefabName(GameObject go)
     {
@@ -111,8 +98,6 @@ public partial class ZNetScene : MonoBehaviour
 
     public ZNetView FindInstance(ZDO zdo) =>
         zdo != null && m_instances.TryGetValue(zdo, out ZNetView view) && view ? view : null;
-
-    public bool HaveInstance(ZDO zdo) => FindInstance(zdo) != null;
 
     /// <summary>Every live networked object.</summary>
     public List<ZNetView> GetInstances()

@@ -146,13 +146,6 @@ public partial class ZNetView : MonoBehaviour
 
     public void ResetZDO() => m_zdo = null;
 
-    public void SetPersistent(bool persistent)
-    {
-        m_persistent = persistent;
-        if (IsValid())
-            m_zdo.Persistent = persistent;
-    }
-
     /// <summary>Destroys the object through ZNetScene (its ZDO too, when this machine owns it).</summary>
     public void Destroy()
     {

@@ -1,7 +1,6 @@
 // Stand-in for the game's ZPackage: a growable binary buffer with a read/write position.
 // Little-endian primitives (BinaryWriter layout), strings as 7-bit length + UTF-8, byte arrays and
-// nested packages as an int length + bytes, ZDOID as long + uint, vectors as floats. Also a base64
-// form of the whole buffer.
+// nested packages as an int length + bytes, ZDOID as long + uint, vectors as floats.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -58,8 +57,6 @@ public partial class ZPackage
         m_writer.Flush();
         return m_stream.ToArray();
     }
-
-    public string GetBase64() => Convert.ToBase64String(GetArray());
 
     public int GetPos() => (int)m_stream.Position;
     public void SetPos(int pos) => m_stream.Position = pos;
@@ -157,12 +154,9 @@ public partial class ZPackage
     public byte ReadByte() => m_reader.ReadByte();
     public sbyte ReadSByte() => m_reader.ReadSByte();
     public char ReadChar() => m_reader.ReadChar();
-    public short ReadShort() => m_reader.ReadInt16();
     public ushort ReadUShort() => m_reader.ReadUInt16();
     public int ReadInt() => m_reader.ReadInt32();
-    public uint ReadUInt() => m_reader.ReadUInt32();
     public long ReadLong() => m_reader.ReadInt64();
-    public ulong ReadULong() => m_reader.ReadUInt64();
     public float ReadSingle() => m_reader.ReadSingle();
     public double ReadDouble() => m_reader.ReadDouble();
     public string ReadString() => m_reader.ReadString();
@@ -188,24 +182,6 @@ public partial class ZPackage
         v.x = m_reader.ReadInt32();
         v.y = m_reader.ReadInt32();
         return v;
-    }
-
-    public Quaternion ReadQuaternion()
-    {
-        float x = m_reader.ReadSingle();
-        float y = m_reader.ReadSingle();
-        float z = m_reader.ReadSingle();
-        float w = m_reader.ReadSingle();
-        return new Quaternion(x, y, z, w);
-    }
-
-    public List<string> ReadStringList()
-    {
-        int count = m_reader.ReadInt32();
-        var list = new List<string>(count);
-        for (int i = 0; i < count; i++)
-            list.Add(m_reader.ReadString());
-        return list;
     }
 
     /// <summary>A new package holding a copy of this one's bytes, positioned at the start.</summary>

@@ -73,8 +73,6 @@ public partial class ZRoutedRpc
 
     public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
-    public bool IsRegistered(string name) => m_functions.ContainsKey(name.GetStableHashCode());
-
     /// <summary>Calls the method on the server (on this machine when it is the server).</summary>
     public void InvokeRoutedRPC(string methodName, params object[] parameters)
     {

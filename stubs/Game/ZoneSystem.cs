@@ -9,7 +9,6 @@ public partial class ZoneSystem
 {
     private readonly Dictionary<string, string> m_globalKeys = new Dictionary<string, string>();
     public float m_groundHeight;
-    public float m_waterLevel = -100f;
 
     public static ZoneSystem instance { get; internal set; }
 
@@ -56,16 +55,6 @@ public partial class ZoneSystem
         m_globalKeys.Remove(key);
     }
 
-    public void ResetGlobalKeys() => m_globalKeys.Clear();
-
-    public List<string> GetGlobalKeys()
-    {
-        var list = new List<string>();
-        foreach (KeyValuePair<string, string> pair in m_globalKeys)
-            list.Add(pair.Value.Length == 0 ? pair.Key : pair.Key + " " + pair.Value);
-        return list;
-    }
-
     public float GetGroundHeight(Vector3 p) => m_groundHeight;
 
     public bool GetGroundHeight(Vector3 p, out float height)
@@ -73,6 +62,4 @@ public partial class ZoneSystem
         height = m_groundHeight;
         return true;
     }
-
-    public float GetSolidHeight(Vector3 p) => m_groundHeight;
 }

@@ -6,7 +6,6 @@ namespace UnityEngine
     public sealed class Camera : Behaviour
     {
         private float? fixedAspect;
-        private Matrix4x4? customProjection;
 
         public bool allowHDR { get; set; } = true;
         public bool allowMSAA { get; set; } = true;
@@ -27,18 +26,9 @@ namespace UnityEngine
             set => fixedAspect = value;
         }
 
-        public void ResetAspect() => fixedAspect = null;
-
-        /// <summary>The projection set, otherwise the perspective from the field of view, aspect and
-        /// clip planes.</summary>
-        public Matrix4x4 projectionMatrix
-        {
-            get => customProjection ?? Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane);
-            set => customProjection = value;
-        }
-
-        /// <summary>Goes back to the projection computed from the camera's settings.</summary>
-        public void ResetProjectionMatrix() => customProjection = null;
+        /// <summary>Goes back to the projection computed from the camera's settings, the only one
+        /// the stand-in has.</summary>
+        public void ResetProjectionMatrix() { }
 
         /// <summary>Renders one frame by hand (also when disabled): the target texture is created if
         /// needed and, with solid-colour clearing, cleared to the background colour; nothing is drawn.</summary>

@@ -31,17 +31,13 @@ namespace UnityEngine
             Time.unscaledTime += deltaTime;
             Time.realtimeSinceStartup += deltaTime;
             Input.Down.Clear();
-            Input.Up.Clear();
             foreach (var key in pressedNext)
             {
                 Input.Down.Add(key);
                 Input.Held.Add(key);
             }
             foreach (var key in releasedNext)
-            {
-                Input.Up.Add(key);
                 Input.Held.Remove(key);
-            }
             pressedNext.Clear();
             releasedNext.Clear();
             releasedNext.UnionWith(tapped);
@@ -97,7 +93,6 @@ namespace UnityEngine
             coroutines.Clear();
             Input.Held.Clear();
             Input.Down.Clear();
-            Input.Up.Clear();
             pressedNext.Clear();
             releasedNext.Clear();
             tapped.Clear();
@@ -261,13 +256,6 @@ namespace UnityEngine
             coroutines.Add(coroutine);
             Advance(coroutine);
             return coroutine;
-        }
-
-        internal static void StopCoroutines(MonoBehaviour owner)
-        {
-            foreach (var c in coroutines.Where(c => c.owner == owner))
-                c.done = true;
-            coroutines.RemoveAll(c => c.owner == owner);
         }
 
         private static void RunCoroutines()

@@ -11,11 +11,7 @@ namespace UnityEngine
 
         public bool enabled { get => isEnabled; set => isEnabled = value; }
 
-        public int lodCount => levels.Length;
-
         /// <summary>A copy of the levels, highest detail first.</summary>
         public LOD[] GetLODs() => (LOD[])levels.Clone();
-
-        public void SetLODs(LOD[] lods) => levels = lods == null ? Array.Empty<LOD>() : (LOD[])lods.Clone();
     }
 }

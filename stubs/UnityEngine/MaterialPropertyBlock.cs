@@ -18,8 +18,6 @@ namespace UnityEngine
 
         public Color GetColor(string name) => colors.TryGetValue(name, out var value) ? value : default;
 
-        public bool HasColor(string name) => colors.ContainsKey(name);
-
         public void Clear() => colors.Clear();
 
         /// <summary>A copy of the block's values, for a renderer to keep.</summary>

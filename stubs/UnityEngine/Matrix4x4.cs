@@ -61,31 +61,7 @@ namespace UnityEngine
             };
         }
 
-        public static Matrix4x4 Translate(Vector3 vector) => TRS(vector, Quaternion.identity, Vector3.one);
-        public static Matrix4x4 Rotate(Quaternion q) => TRS(Vector3.zero, q, Vector3.one);
         public static Matrix4x4 Scale(Vector3 vector) => TRS(Vector3.zero, Quaternion.identity, vector);
-
-        /// <summary>A perspective projection (OpenGL convention, as Unity's Camera uses).</summary>
-        public static Matrix4x4 Perspective(float fov, float aspect, float zNear, float zFar)
-        {
-            float cotangent = 1f / (float)Math.Tan(fov * Mathf.Deg2Rad * 0.5f);
-            float depth = zNear - zFar;
-            return new Matrix4x4
-            {
-                m00 = cotangent / aspect,
-                m11 = cotangent,
-                m22 = (zFar + zNear) / depth,
-                m23 = 2f * zFar * zNear / depth,
-                m32 = -1f,
-            };
-        }
-
-        public Vector3 MultiplyPoint(Vector3 point)
-        {
-            var p = MultiplyPoint3x4(point);
-            float w = m30 * point.x + m31 * point.y + m32 * point.z + m33;
-            return w == 0f ? p : p / w;
-        }
 
         public Vector3 MultiplyPoint3x4(Vector3 point) => new Vector3(
             m00 * point.x + m01 * point.y + m02 * point.z + m03,

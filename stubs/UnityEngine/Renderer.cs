@@ -22,23 +22,6 @@ namespace UnityEngine
             set => materials = value == null ? Array.Empty<Material>() : (Material[])value.Clone();
         }
 
-        /// <summary>The first material, or null.</summary>
-        public Material sharedMaterial
-        {
-            get => materials.Length > 0 ? materials[0] : null;
-            set
-            {
-                if (materials.Length == 0)
-                    materials = new[] { value };
-                else
-                {
-                    var copy = (Material[])materials.Clone();
-                    copy[0] = value;
-                    materials = copy;
-                }
-            }
-        }
-
         /// <summary>The bounds of what is drawn, in the renderer's local space.</summary>
         public Bounds localBounds => MeshBounds();
 
@@ -60,8 +43,6 @@ namespace UnityEngine
         /// <summary>Keeps a copy of the block's values; null removes the overrides.</summary>
         public void SetPropertyBlock(MaterialPropertyBlock properties) =>
             propertyBlock = properties == null || properties.isEmpty ? null : properties.Snapshot();
-
-        public bool HasPropertyBlock() => propertyBlock != null;
 
         /// <summary>The local bounds of the drawn mesh; a renderer without one has empty bounds.</summary>
         internal virtual Bounds MeshBounds() => default;

@@ -6,7 +6,6 @@ namespace UnityEngine
         public static int frameCount { get; internal set; }
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
-        public static float fixedDeltaTime { get; internal set; } = 0.02f;
         public static float unscaledTime { get; internal set; }
         public static float realtimeSinceStartup { get; internal set; }
     }

@@ -59,8 +59,6 @@ namespace UnityEngine
 
         public Vector3 TransformVector(Vector3 vector) => rotation * Vector3.Scale(lossyScale, vector);
 
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-
         public Vector3 InverseTransformPoint(Vector3 position)
         {
             var local = Quaternion.Inverse(rotation) * (position - this.position);
@@ -97,14 +95,6 @@ namespace UnityEngine
                 return;
             parentTransform.children.Remove(this);
             parentTransform.children.Add(this);
-        }
-
-        public void SetAsFirstSibling()
-        {
-            if (parentTransform == null)
-                return;
-            parentTransform.children.Remove(this);
-            parentTransform.children.Insert(0, this);
         }
 
         public bool IsChildOf(Transform parent)

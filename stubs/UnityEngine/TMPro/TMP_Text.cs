@@ -48,12 +48,6 @@ namespace TMPro
             }
         }
 
-        /// <summary>The width the text needs on one line per '\n'.</summary>
-        public float preferredWidth => Measure(default, out _).x;
-
-        /// <summary>The height the text needs, wrapped to the current width.</summary>
-        public float preferredHeight => Measure(LayoutRect(), out _).y;
-
         /// <summary>Regenerates the text's mesh now; an inactive text only with ignoreActiveState.</summary>
         public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false)
         {
