@@ -4,7 +4,6 @@
 // closed door, stuck and keyed doors, setting off, multiplayer), and the client's handlers for the
 // server's automation, store and chest-handoff jobs (replies, refusals, jobs from other peers).
 using System;
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -15,25 +14,10 @@ namespace SolvaVik.Tests;
 public sealed class AutomationTests : IDisposable
 {
     private const long Server = 100L;
-    private static readonly string SettingsFile = Path.Combine(World.ConfigFolder, "com.selmelor.ralrino.cfg");
 
     // Every test starts from the default settings and leaves them so.
-    public AutomationTests() => Dispose();
-    public void Dispose() { if (File.Exists(SettingsFile)) File.Delete(SettingsFile); }
-
-    private static void SetSetting(string section, string key, string value)
-    {
-        var lines = File.ReadAllLines(SettingsFile);
-        string current = "";
-        for (int i = 0; i < lines.Length; i++)
-        {
-            var line = lines[i].Trim();
-            if (line.StartsWith("[")) current = line.Trim('[', ']');
-            else if (current == section && line.StartsWith(key + " =")) lines[i] = key + " = " + value;
-        }
-        File.WriteAllLines(SettingsFile, lines);
-        File.SetLastWriteTimeUtc(SettingsFile, DateTime.UtcNow.AddSeconds(1));
-    }
+    public AutomationTests() => World.ResetSettings();
+    public void Dispose() => World.ResetSettings();
 
     private static World ClientWorld() => new World(setup: () => Host.StartClient(Server, localUid: 1L, keepZDOs: true));
 
@@ -224,7 +208,7 @@ public sealed class AutomationTests : IDisposable
     public void DoorsStayOpenWithTheSettingOffOrInMultiplayer(bool multiplayer)
     {
         using var world = new World(setup: multiplayer ? () => Host.StartServer(false, keepZDOs: true) : null);
-        if (!multiplayer) SetSetting("AutoDoors", "Enabled", "false");
+        if (!multiplayer) World.SetSetting("AutoDoors", "Enabled", "false");
         var door = Host.SpawnDoor(new Vector3(2f, 0f, 0f));
         world.Frames(0.1f);
         door.Interact(world.Player, false, false);
