@@ -34,6 +34,7 @@ public partial class Player : Humanoid
     public float m_placeDelay = 0.4f;
     public float m_placeDistance = 2f;
     public List<Piece> m_buildPieces = new List<Piece>();
+    private HashSet<string> m_knownMaterial = new HashSet<string>();
     private Piece m_selectedPiece;
     private GameObject m_placementGhost;
     private bool m_noPlacementCost;
@@ -490,7 +491,16 @@ public partial class Player : Humanoid
         if (!string.IsNullOrEmpty(piece.m_dlc) && (DLCMan.instance == null || !DLCMan.instance.IsDLCInstalled(piece.m_dlc)))
             return false;
         if (mode == RequirementMode.IsKnown)
+        {
+            // A material is known once the player has carried it.
+            foreach (var item in m_inventory.GetAllItems())
+                m_knownMaterial.Add(item.m_shared.m_name);
+            foreach (var requirement in piece.m_resources ?? Array.Empty<Piece.Requirement>())
+                if (requirement.m_resItem != null && requirement.m_amount > 0 &&
+                    !m_knownMaterial.Contains(requirement.m_resItem.m_itemData.m_shared.m_name))
+                    return false;
             return true;
+        }
         if (NoCostCheat() || ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(piece.FreeBuildKey()))
             return true;
         foreach (var requirement in piece.m_resources ?? Array.Empty<Piece.Requirement>())

@@ -145,12 +145,14 @@ public class BuildingTests
     }
 
     [Fact]
-    public void TheChestCountKeepsTheSettingTheStationAlmostBuildAndFreeBuildRules()
+    public void TheChestCountKeepsTheSettingTheStationAlmostBuildKnownAndFreeBuildRules()
     {
         using var world = new World();
         Container chest = Setup(world, 0, 20, out Piece wall);
         Player player = world.Player;
         Assert.True(player.HaveRequirements(wall, Player.RequirementMode.CanBuild));
+        // Wood in a chest does not make a material the player never carried known.
+        Assert.False(player.HaveRequirements(wall, Player.RequirementMode.IsKnown));
 
         // A required station out of range still refuses.
         wall.m_craftingStation = Host.MakeCraftingStation("piece_workbench", "$piece_workbench", new Vector3(80f, 0f, 0f));

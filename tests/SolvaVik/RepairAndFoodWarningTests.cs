@@ -68,6 +68,7 @@ public sealed class RepairAndFoodWarningTests : IDisposable
     [InlineData("workbench", "forge", 1, "", false)]         // a lower tier never repairs
     [InlineData("workbench", "workbench", 2, "", false)]     // the same tier needs the recipe's level
     [InlineData("magetable", "cauldron", 1, "", true)]       // the galdr table repairs any recipe's gear
+    [InlineData("magetable", "magetable", 2, "", false)]     // but its own gear needs the recipe's level
     [InlineData("cauldron", "cauldron", 1, "", true)]        // untiered stations match by name
     [InlineData("workbench", "cauldron", 1, "", false)]
     [InlineData("workbench", "forge", 1, "workbench", true)] // the recipe's repair station comes first

@@ -1,6 +1,7 @@
 // Extra equipment, food and ammo slots: reserved rows of a spawned or loaded player, the one-time
-// layout migration, equipping by moving items in and out of slots (second utility included),
-// pickups and free-slot queries on the normal grid only, the capped size, dropping invalid items,
+// layout migration, equipping by moving items in and out of slots (second utility included, a
+// misfit stuck in its slot equipped by the game), pickups and free-slot queries on the normal grid
+// only, the capped size, dropping invalid items,
 // death with and without the keep-equipment key, and the Alt+Z/X/C food hotkeys (blocked by menus,
 // no sitting).
 using UnityEngine;
@@ -141,6 +142,25 @@ public class SlotsTests
         Drag(woodCell, Slot(7));
         Assert.Equal(woodCell, wood.m_gridPos);
         Assert.Contains("That item does not belong in this slot.", Host.Messages());
+    }
+
+    [Fact]
+    public void AMisfitLeftInTheSecondUtilitySlotIsEquippedByTheGame()
+    {
+        using var world = new World();
+        world.Frames(0.1f);
+        Player p = world.Player;
+        Inventory inv = p.GetInventory();
+        // With the normal grid full, a sword in slot 4 has nowhere to go and stays there.
+        inv.AddItem(Make("Stone", Type.Material, 50));
+        for (int i = 0; i < 47; i++)
+            inv.AddItem(Host.CreateItem("Stone", 50));
+        var sword = Make("SwordIron", Type.OneHandedWeapon);
+        inv.AddItem(sword, Slot(4));
+        world.Frames(0.1f);
+        Assert.Equal(Slot(4), sword.m_gridPos);
+        Assert.True(p.EquipItem(sword));
+        Assert.True(p.IsItemEquiped(sword));
     }
 
     [Fact]

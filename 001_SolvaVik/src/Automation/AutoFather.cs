@@ -114,7 +114,7 @@ namespace SolvaVik.Automation {
             // The job is dropped silently unless the token is positive, the range is in (0, 64],
             // the chest count is 1 to 64, and the deadline is still live.
             if (request.Token <= 0 || request.Drop.IsNone() || count <= 0 ||
-                count > 64 || request.Range <= 0f ||
+                count > 64 || float.IsNaN(request.Range) || request.Range <= 0f ||
                 request.Range > 64f || !StoreLease.IsLive(Now, request.Deadline)) return;
             int seenToken;
             // Duplicates and older tokens are ignored.

@@ -62,14 +62,14 @@ internal static class OwnerAutomation
                 var reserveFuel = Math.Max(0, job.ReadInt());
                 var reserveOre = Math.Max(0, job.ReadInt());
                 var count = job.ReadInt();
-                if (count < 0 || count > 64 || range <= 0f || range > 64f) return;
+                if (count < 0 || count > 64 || float.IsNaN(range) || range <= 0f || range > 64f) return;
                 var chests = new List<ZDOID>(); for (var i = 0; i < count; i++) chests.Add(job.ReadZDOID());
                 Process(id, chests, range, maxFuel, maxOre, reserveFuel, reserveOre, log, verifySavedChests);
             }
             else if (type == 2)
             {
                 var target = job.ReadZDOID(); var range = job.ReadSingle();
-                if (range <= 0f || range > 64f || Blocked.Contains(target)) return;
+                if (float.IsNaN(range) || range <= 0f || range > 64f || Blocked.Contains(target)) return;
                 Store(id, target, range, log);
             }
         }

@@ -17,8 +17,10 @@ internal static class HaveBuildRequirementsPatch {
     private static void Postfix(Player __instance, Piece piece, Player.RequirementMode mode,
         ref bool __result) {
         // It acts only when vanilla refused, so it can turn false into true but never the reverse.
-        // It also does nothing while NearbyCraftingPreparation is executing.
-        if (NearbyCraftingPreparation.Executing || __result || piece == null) return;
+        // It also does nothing while NearbyCraftingPreparation is executing, nor for IsKnown,
+        // which asks whether the materials were ever discovered, not how many are in reach.
+        if (NearbyCraftingPreparation.Executing || __result || piece == null ||
+            mode == Player.RequirementMode.IsKnown) return;
         if (!ChestCrafting.Enabled(__instance, out SyncedSettings settings)) return;
         try {
             // Preserve vanilla's outer station and DLC checks.
@@ -35,8 +37,8 @@ internal static class HaveBuildRequirementsPatch {
                 int count = ChestCrafting.Count(__instance,
                     requirement.m_resItem.m_itemData.m_shared.m_name,
                     settings.CraftRange, -1, true);
-                // For example, with 5 needed and 3 found, CanAlmostBuild passes and the other
-                // modes fail. Any unmet resource or any exception leaves the result false.
+                // For example, with 5 needed and 3 found, CanAlmostBuild passes and CanBuild
+                // fails. Any unmet resource or any exception leaves the result false.
                 bool satisfied = mode == Player.RequirementMode.CanAlmostBuild
                     ? count > 0 : count >= requirement.m_amount;
                 if (!satisfied) return;

@@ -114,8 +114,8 @@ namespace SolvaVik.QoL
             int requiredTier = QoLRules.GetRepairStationTier(required.m_name, requiredPrefab);
 
             // Magetable (Galdr Table tier) is the highest repair tier.
-            // It can repair any station's requirements.
-            if (currentTier == 4)
+            // It can repair any other station's requirements; its own need the level check.
+            if (currentTier == 4 && requiredTier != 4)
                 return true;
 
             if (currentTier > 0 && requiredTier > 0)

@@ -212,7 +212,7 @@ namespace SolvaVik.QoL
         private static void Postfix(Player __instance, Piece piece, Player.RequirementMode mode, ref bool __result)
         {
             SyncedSettings s;
-            if (__result || piece == null || !ChestCrafting.Enabled(__instance, out s)) return;
+            if (__result || piece == null || mode == Player.RequirementMode.IsKnown || !ChestCrafting.Enabled(__instance, out s)) return;
             try
             {
                 if (piece.m_craftingStation != null &&

@@ -1140,14 +1140,14 @@ namespace SolvaVik.QoL
         }
 
         /// <summary>
-        /// A true return means the item in slot 4 was equipped here and result is set to true;
-        /// false leaves the equip to the caller.
+        /// A true return means the fitting item in slot 4 was equipped here and result is set to
+        /// true; false leaves the equip to the caller.
         /// </summary>
         internal static bool TryHandleExtraUtilityEquip(Humanoid h, ItemDrop.ItemData item, ref bool result)
         {
             Player p = h as Player;
             if (!Active || p == null || item == null || !object.ReferenceEquals(p, Player.m_localPlayer)) return false;
-            if (!IsExtraUtilitySlot(item)) return false;
+            if (!IsExtraUtilitySlot(item) || !ItemFitsSlot(item, 4)) return false;
             EquipExtraUtility(p, item);
             result = true;
             return true;

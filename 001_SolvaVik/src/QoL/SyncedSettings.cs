@@ -52,8 +52,8 @@ public static bool TryParse(string text, out SyncedSettings s)
         || !TryB(parts[8], out var gearGraveMarker)) return false;
 
     // Both ranges must lie within 1 to 100 inclusive for the payload to be accepted.
-    if (quickStackRange < 1f || quickStackRange > 100f
-        || craftRange < 1f || craftRange > 100f)
+    if (float.IsNaN(quickStackRange) || quickStackRange < 1f || quickStackRange > 100f
+        || float.IsNaN(craftRange) || craftRange < 1f || craftRange > 100f)
         return false;
 
     string foodWarningText;
