@@ -95,6 +95,15 @@ public sealed class World : IDisposable
         File.SetLastWriteTimeUtc(SettingsFile, new DateTime(Math.Max(File.GetLastWriteTimeUtc(SettingsFile).Ticks, before.Ticks) + TimeSpan.TicksPerSecond, DateTimeKind.Utc));
     }
 
+    /// <summary>A chest's owner answers a chest access request with the token, a reason and the
+    /// chest's saved items.</summary>
+    public static void ReplyChestAccess(long owner, ZDO chest, string token, string reason, byte[] snapshot)
+    {
+        var reply = new ZPackage();
+        reply.Write(token); reply.Write(reason); reply.Write(snapshot);
+        Host.DeliverToObject(owner, chest.m_uid, "RHQOL_ChestAccessReply_v1", reply);
+    }
+
     public void Dispose()
     {
         Chainloader.Unload();

@@ -124,11 +124,7 @@ public class BuildingTests
             zdo.SetOwner(ZNet.instance.GetUID());
         if (case_ == "moved")
             world.Player.transform.position = new Vector3(0f, 0f, 1f);
-        var reply = new ZPackage();
-        reply.Write(token);
-        reply.Write(granted ? "granted" : "access_or_state_denied");
-        reply.Write(snapshot);
-        Host.DeliverToObject(Owner, zdo.m_uid, "RHQOL_ChestAccessReply_v1", reply);
+        World.ReplyChestAccess(Owner, zdo, token, granted ? "granted" : "access_or_state_denied", snapshot);
         world.Frames(2f);
 
         bool placed = case_ == "granted";

@@ -186,11 +186,7 @@ public class CraftingTests
         byte[] snapshot = granted ? zdo.GetByteArray(ZDOVars.s_items) : new byte[0];
         if (granted)
             zdo.SetOwner(ZNet.instance.GetUID());
-        var reply = new ZPackage();
-        reply.Write(token);
-        reply.Write(granted ? "granted" : "access_or_state_denied");
-        reply.Write(snapshot);
-        Host.DeliverToObject(Owner, zdo.m_uid, "RHQOL_ChestAccessReply_v1", reply);
+        World.ReplyChestAccess(Owner, zdo, token, granted ? "granted" : "access_or_state_denied", snapshot);
         world.Frames(3f);
 
         Assert.False(InventoryGui.instance.IsCrafting());

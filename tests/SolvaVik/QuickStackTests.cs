@@ -196,13 +196,6 @@ public sealed class QuickStackTests : IDisposable
         return token;
     }
 
-    private static void Reply(Container chest, string token, string reason, byte[] snapshot)
-    {
-        var pkg = new ZPackage();
-        pkg.Write(token); pkg.Write(reason); pkg.Write(snapshot);
-        Host.DeliverToObject(7L, Zdo(chest).m_uid, ReplyRpc, pkg);
-    }
-
     [Fact]
     public void ChestOwnedByAPeerIsRequestedAndStackedOnceOwnershipAndItemsArrive()
     {
@@ -214,7 +207,7 @@ public sealed class QuickStackTests : IDisposable
         Assert.Equal(30, Count(world.Player, "Wood"));
 
         byte[] snapshot = Zdo(chest).GetByteArray(ZDOVars.s_items);
-        Reply(chest, token, "granted", snapshot);
+        World.ReplyChestAccess(7L, Zdo(chest), token, "granted", snapshot);
         world.Frames(0.3f);
         Assert.Equal(30, Count(world.Player, "Wood"));
 
@@ -236,10 +229,10 @@ public sealed class QuickStackTests : IDisposable
         PressP();
         string token = RequestToken(chest);
         if (outcome == "in_use")
-            Reply(chest, token, "in_use", new byte[0]);
+            World.ReplyChestAccess(7L, Zdo(chest), token, "in_use", new byte[0]);
         else if (outcome == "stale_snapshot")
         {
-            Reply(chest, token, "granted", new byte[] { 1, 2, 3 });
+            World.ReplyChestAccess(7L, Zdo(chest), token, "granted", new byte[] { 1, 2, 3 });
             Zdo(chest).SetOwner(1L);
         }
         world.Frames(7f);
