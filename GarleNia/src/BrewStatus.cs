@@ -51,7 +51,7 @@ internal static class BrewStatus
     /// <summary>
     /// The upper bound keeps the int cast in Duration from overflowing.
     /// </summary>
-    private static bool ValidDuration(double seconds) => seconds >= 0 && seconds <= 2_147_483_647D;
+    private static bool ValidDuration(double seconds) => seconds >= 0 && seconds <= int.MaxValue;
 
     /// <summary>
     /// Rounds up to whole seconds: 3725.2 becomes 3726, shown as 1h 02m 06s; 95 shows as 1:35.

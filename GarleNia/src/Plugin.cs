@@ -362,8 +362,8 @@ public sealed class Plugin : BaseUnityPlugin
 
             // The prefab's label is found through the Sign component's text widget field and its
             // enclosing Canvas.
-            var sourceText = prefab.GetComponentInChildren<Sign>(true);
-            var sourceLabel = sourceText ? nativeTextField!.GetValue(sourceText) as Component : null;
+            var sourceSign = prefab.GetComponentInChildren<Sign>(true);
+            var sourceLabel = sourceSign ? nativeTextField!.GetValue(sourceSign) as Component : null;
             var sourceCanvas = sourceLabel ? sourceLabel!.GetComponentInParent<Canvas>(true) : null;
             // The canvas must be a strict descendant of the prefab and hold no ZNetView, Sign or
             // Collider, so its clone brings no networking, sign interaction or physics.
@@ -562,12 +562,12 @@ public sealed class Plugin : BaseUnityPlugin
                     continue;
                 }
                 var source = mesh.localBounds;
-                var localizer = transform.worldToLocalMatrix * mesh.localToWorldMatrix;
+                var meshToLocal = transform.worldToLocalMatrix * mesh.localToWorldMatrix;
                 // Bits 0, 1 and 2 of corner choose min or max for x, y and z; corner 5 (binary
                 // 101) is (max.x, min.y, max.z).
                 for (var corner = 0; corner < 8; corner++)
                 {
-                    var point = localizer.MultiplyPoint3x4(new Vector3(
+                    var point = meshToLocal.MultiplyPoint3x4(new Vector3(
                         (corner & 1) == 0 ? source.min.x : source.max.x,
                         (corner & 2) == 0 ? source.min.y : source.max.y,
                         (corner & 4) == 0 ? source.min.z : source.max.z));

@@ -274,11 +274,11 @@ namespace GarleNia
                 StatusEffect effect = prefab ? prefab.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_equipStatusEffect : null;
                 if (effect)
                 {
-                    int statusName = effect.NameHash();
+                    int statusHash = effect.NameHash();
                     SEMan manager = __instance.GetSEMan();
-                    if (manager != null && manager.HaveStatusEffect(statusName))
+                    if (manager != null && manager.HaveStatusEffect(statusHash))
                     {
-                        manager.RemoveStatusEffect(statusName, true);
+                        manager.RemoveStatusEffect(statusHash, true);
                     }
                 }
             }

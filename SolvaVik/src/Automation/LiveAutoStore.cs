@@ -138,7 +138,7 @@ namespace SolvaVik.Automation {
             ZDOID drop, List<ZDOID> chests, float range, Action<string> log) {
             if (paused) return;
             // Local single-player needs no wire deadline.
-            var request = new Request { Drop = drop, Deadline = Now + 10000000,
+            var request = new Request { Drop = drop, Deadline = Now + TimeSpan.TicksPerSecond,
                                         Range = range, Log = log };
             // The deadline above is ten million ticks, which is one second of network time.
             request.Chests.AddRange(chests);

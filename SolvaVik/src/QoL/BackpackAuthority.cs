@@ -613,7 +613,7 @@ internal static class BackpackAuthority
     /// </summary>
     private static ZDO ResizeDedicatedBackpack(DedicatedPlayerState state, ZDO playerZdo, ZDO oldZdo, int desiredSlots, Plugin plugin)
     {
-        int width = Math.Max(1, oldZdo.GetInt("Container.m_width", 8));
+        int width = Math.Max(1, oldZdo.GetInt("Container.m_width", BackpackCapacity.Width));
         int height = Math.Max(oldZdo.GetInt("Container.m_height", 1), (desiredSlots + width - 1) / width);
         oldZdo.Set(SlotsKey, desiredSlots);
         SetContainerCustomFields(oldZdo, width, height, "Rusty Backpack");
@@ -755,10 +755,10 @@ internal static class BackpackAuthority
     {
         if (backpackObject != null && backpack != null) return true;
         long playerId = player.GetPlayerID();
-        GameObject obj = FindExistingBackpack(player, playerId, plugin);
-        if (obj != null)
+        GameObject existing = FindExistingBackpack(player, playerId, plugin);
+        if (existing != null)
         {
-            BindRuntimeBackpack(obj);
+            BindRuntimeBackpack(existing);
             EnsureCapacity(player, plugin);
             return backpack != null;
         }
@@ -789,12 +789,12 @@ internal static class BackpackAuthority
         if (zdo == null) return null;
         zdo.SetOwner(ZDOMan.GetSessionID());
         zdo.SetPosition(player.transform.position + Vector3.down * 0.5f);
-        GameObject obj = ZNetScene.instance.FindInstance(zdo.m_uid);
-        if (obj is null)
+        GameObject host = ZNetScene.instance.FindInstance(zdo.m_uid);
+        if (host is null)
         {
-            obj = AccessTools.Method(typeof(ZNetScene), "CreateObject", new[] { typeof(ZDO) })?.Invoke(ZNetScene.instance, new object[] { zdo }) as GameObject;
+            host = AccessTools.Method(typeof(ZNetScene), "CreateObject", new[] { typeof(ZDO) })?.Invoke(ZNetScene.instance, new object[] { zdo }) as GameObject;
         }
-        return obj;
+        return host;
     }
 
     /// <summary>
@@ -817,7 +817,7 @@ internal static class BackpackAuthority
         Container.PrivacySetting originalPrivacy = sourceContainer.m_privacy;
         bool originalGuardCheck = sourceContainer.m_checkGuardStone;
         bool originalAutoDestroy = sourceContainer.m_autoDestroyEmpty;
-        GameObject obj = null;
+        GameObject host = null;
         try
         {
             sourceContainer.m_width = width;
@@ -827,7 +827,7 @@ internal static class BackpackAuthority
             sourceContainer.m_checkGuardStone = false;
             sourceContainer.m_autoDestroyEmpty = false;
             Vector3 position = player.transform.position + Vector3.down * 0.5f;
-            obj = UnityEngine.Object.Instantiate(prefab, position, Quaternion.identity);
+            host = UnityEngine.Object.Instantiate(prefab, position, Quaternion.identity);
         }
         finally
         {
@@ -838,11 +838,11 @@ internal static class BackpackAuthority
             sourceContainer.m_checkGuardStone = originalGuardCheck;
             sourceContainer.m_autoDestroyEmpty = originalAutoDestroy;
         }
-        if (obj == null) return null;
-        ZNetView view = obj.GetComponent<ZNetView>();
-        Container container = obj.GetComponent<Container>();
+        if (host == null) return null;
+        ZNetView view = host.GetComponent<ZNetView>();
+        Container container = host.GetComponent<Container>();
         // An incomplete host is destroyed so no unmarked chest is left behind.
-        if (view == null || view.GetZDO() == null || container == null) { plugin.LogBackpackError("Vanilla chest host did not initialize correctly."); UnityEngine.Object.Destroy(obj); return null; }
+        if (view == null || view.GetZDO() == null || container == null) { plugin.LogBackpackError("Vanilla chest host did not initialize correctly."); UnityEngine.Object.Destroy(host); return null; }
         ZDO zdo = view.GetZDO();
         zdo.Persistent = true;
         zdo.Set(MarkerKey, true); zdo.Set(PlayerKey, playerId); zdo.Set(SlotsKey, slots); zdo.Set(CanonicalKey, true);
@@ -850,17 +850,17 @@ internal static class BackpackAuthority
         SetContainerCustomFields(zdo, width, height, "Rusty Backpack");
         BackpackHostVisibility.HideIfRustyBackpack(view);
         if (plugin.VerboseLoggingValue) plugin.LogBackpackInfo("CREATED local-test backpack zdo=" + zdo.m_uid + " slots=" + slots + " (" + width + "x" + height + ") player=" + playerId + ".");
-        return obj;
+        return host;
     }
 
     /// <summary>
     /// Passing null clears the Container and the id.
     /// </summary>
-    private static void BindRuntimeBackpack(GameObject obj)
+    private static void BindRuntimeBackpack(GameObject host)
     {
-        backpackObject = obj;
-        backpack = obj == null ? null : obj.GetComponent<Container>();
-        ZNetView view = obj == null ? null : obj.GetComponent<ZNetView>();
+        backpackObject = host;
+        backpack = host == null ? null : host.GetComponent<Container>();
+        ZNetView view = host == null ? null : host.GetComponent<ZNetView>();
         backpackId = view != null && view.GetZDO() != null ? view.GetZDO().m_uid : ZDOID.None;
         // Shares the bound id with BackpackClient so both sides refer to the same chest.
         BackpackClient.AssignedId = backpackId;

@@ -83,7 +83,7 @@ internal static class BackpackOpenSafety {
     Inventory inventory = bag.GetInventory();
     // A null array means nothing was ever saved; that case is accepted only when the live
     // inventory is empty.
-    byte[] hash = zdo.GetByteArray(ZDOVars.s_items);
+    byte[] savedBytes = zdo.GetByteArray(ZDOVars.s_items);
     try {
       // The slot count defaults to 16 when not stored; saved Container.m_width and m_height values
       // override the sizes derived from it.
@@ -96,17 +96,17 @@ internal static class BackpackOpenSafety {
           Revision is null || Loading is null || Width is null)
         throw new InvalidOperationException("Saved backpack dimensions or load hooks are unavailable.");
 
-      if (hash is not null) {
+      if (savedBytes is not null) {
         // Valheim's own decoder proves its format, counts, and lengths cover every expanded byte.
         Inventory restored = new("Rusty Backpack verification", null, width, height);
-        restored.Load(new ZPackage(hash));
+        restored.Load(new ZPackage(savedBytes));
         List<ItemDrop.ItemData> parsedItems = null;
-        if (!MatchesSavedBytes(restored, hash)) {
+        if (!MatchesSavedBytes(restored, savedBytes)) {
           // Read the saved stacks directly and require them to reproduce the saved bytes.
-          parsedItems = BackpackSavedItems.Read(hash, ref width, ref height);
+          parsedItems = BackpackSavedItems.Read(savedBytes, ref width, ref height);
           restored.GetAllItems().Clear();
           restored.GetAllItems().AddRange(parsedItems);
-          if (!MatchesSavedBytes(restored, hash))
+          if (!MatchesSavedBytes(restored, savedBytes))
             throw new InvalidOperationException("Saved backpack could not be reconstructed without altering item data.");
         }
 
@@ -118,7 +118,7 @@ internal static class BackpackOpenSafety {
         bag.m_height = height;
         // parsedItems is set only when the game's decoder could not reproduce the bytes, so the
         // live contents are replaced directly instead of reloaded.
-        if (!MatchesSavedBytes(inventory, hash) && parsedItems is not null) {
+        if (!MatchesSavedBytes(inventory, savedBytes) && parsedItems is not null) {
           if (NotifyChanged is null)
             throw new InvalidOperationException("Backpack inventory refresh hook is unavailable.");
           // Replace the live contents with the reconstructed stacks while the container is marked as loading.
@@ -133,7 +133,7 @@ internal static class BackpackOpenSafety {
           }
           finally { Loading.SetValue(bag, false); }
           Plugin.Instance?.LogBackpackInfo("Restored all " + parsedItems.Count + " saved stacks from backpack " + zdo.m_uid + ".");
-        } else if (!MatchesSavedBytes(inventory, hash)) {
+        } else if (!MatchesSavedBytes(inventory, savedBytes)) {
           // Rewind the revision so Container.Load reloads the saved data into the widened grid.
           Revision.SetValue(bag, zdo.DataRevision - 1);
           try { Load.Invoke(bag, null); }
@@ -141,7 +141,7 @@ internal static class BackpackOpenSafety {
         }
         // Both the live inventory and the stored bytes must still match the snapshot taken before
         // loading, or the open fails.
-        if (!MatchesSavedBytes(inventory, hash) || !(zdo.GetByteArray(ZDOVars.s_items)?.SequenceEqual(hash) ?? false))
+        if (!MatchesSavedBytes(inventory, savedBytes) || !(zdo.GetByteArray(ZDOVars.s_items)?.SequenceEqual(savedBytes) ?? false))
           throw new InvalidOperationException("The backpack or its saved data changed during loading.");
       } else if (inventory.NrOfItems() != 0) {
         // A bag with no saved contents should have no live contents.

@@ -207,20 +207,20 @@ namespace SolvaVik.QoL
                 previewCamera.enabled = false;
 
                 lightObjectA = new GameObject("BRAVARO Preview Key Light");
-                Light a = lightObjectA.AddComponent<Light>();
-                a.type = LightType.Point;
-                a.intensity = 3f;
-                a.range = 6f;
+                Light keyLight = lightObjectA.AddComponent<Light>();
+                keyLight.type = LightType.Point;
+                keyLight.intensity = 3f;
+                keyLight.range = 6f;
                 // The lights use the same single-layer mask, so they brighten only the clones and
                 // the clones get no world lighting.
-                a.cullingMask = int.MinValue;
+                keyLight.cullingMask = int.MinValue;
 
                 lightObjectB = new GameObject("BRAVARO Preview Fill Light");
-                Light b = lightObjectB.AddComponent<Light>();
-                b.type = LightType.Point;
-                b.intensity = 1.8f;
-                b.range = 6f;
-                b.cullingMask = int.MinValue;
+                Light fillLight = lightObjectB.AddComponent<Light>();
+                fillLight.type = LightType.Point;
+                fillLight.intensity = 1.8f;
+                fillLight.range = 6f;
+                fillLight.cullingMask = int.MinValue;
             }
 
             // Creates the texture on first use, or again if the current one is not 512x640.
@@ -344,7 +344,7 @@ namespace SolvaVik.QoL
             bounds = new Bounds(PreviewBase + Vector3.up, Vector3.one);
             // Set true by the first clone; until then bounds is a placeholder that the first
             // clone's bounds replace.
-            bool first = false;
+            bool found = false;
             int count = 0;
 
             snapshotRoot = new GameObject("BRAVARO Character Snapshot");
@@ -431,12 +431,12 @@ namespace SolvaVik.QoL
 
                 // Grows the bounds with each clone's world bounds, which already include the set's
                 // new position below the world.
-                if (!first) { bounds = cloneRenderer.bounds; first = true; }
+                if (!found) { bounds = cloneRenderer.bounds; found = true; }
                 else bounds.Encapsulate(cloneRenderer.bounds);
                 count++;
             }
 
-            if (!first)
+            if (!found)
             {
                 // With no clones, bounds fall back to a 2 m box and the empty root is removed; the
                 // 0 return makes RefreshNow fail.

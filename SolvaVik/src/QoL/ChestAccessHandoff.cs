@@ -195,9 +195,9 @@ namespace SolvaVik.QoL
                     SendReply(view, sender, token, "granted", record.Snapshot);
                     return;
                 }
-                var s = Plugin.Instance == null ? null : Plugin.Instance.Effective;
-                if (s == null || (kind == 0 ? !s.QuickStack : !s.CraftFromChests)) return;
-                float range = kind == 0 ? s.QuickStackRange : s.CraftRange;
+                var settings = Plugin.Instance == null ? null : Plugin.Instance.Effective;
+                if (settings == null || (kind == 0 ? !settings.QuickStack : !settings.CraftFromChests)) return;
+                float range = kind == 0 ? settings.QuickStackRange : settings.CraftRange;
                 // The range comes from this peer's effective settings, not from the request. NaN
                 // and values outside the interval from zero (exclusive) to 100 are refused.
                 if (float.IsNaN(range) || range <= 0f || range > 100f) return;

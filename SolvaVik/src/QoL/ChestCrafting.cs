@@ -221,7 +221,7 @@ namespace SolvaVik.QoL
                 return result;
             }
             long id = player.GetPlayerID();
-            float radius = range * range;
+            float rangeSquared = range * range;
             var remove = new System.Collections.Generic.List<Container>();
             foreach (var c in Containers)
             {
@@ -230,7 +230,7 @@ namespace SolvaVik.QoL
                 if (c == null) { remove.Add(c); continue; }
                 try
                 {
-                    if ((p - c.transform.position).sqrMagnitude > radius) continue;
+                    if ((p - c.transform.position).sqrMagnitude > rangeSquared) continue;
                     var view = GetNetView(c);
                     if (c.GetInventory() == null || c.GetComponentInParent<TombStone>() != null
                         || c.GetComponentInParent<Ship>() != null

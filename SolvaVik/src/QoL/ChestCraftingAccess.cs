@@ -68,14 +68,14 @@ namespace SolvaVik.QoL
             // code unchanged with hasCompletionGate false, so the prefix fallback is used instead.
             if (timer == null || index <= 3 || index + 4 >= code.Count || (code[index - 3].opcode != OpCodes.Blt_Un_S && code[index - 3].opcode != OpCodes.Blt_Un) || !LoadsLocal(code[index - 4].opcode) || code[index - 2].opcode != OpCodes.Ldarg_0 || code[index - 1].opcode != OpCodes.Ldarg_1 || !code[index + 3].StoresField(timer)) return code;
             object skip = code[index - 3].operand;
-            CodeInstruction elapsed = new CodeInstruction(code[index - 4].opcode, code[index - 4].operand);
+            CodeInstruction duration = new CodeInstruction(code[index - 4].opcode, code[index - 4].operand);
             CodeInstruction anchor = new CodeInstruction(OpCodes.Ldarg_0);
             // Moving the labels makes every jump that reached the DoCrafting call sequence pass
             // through the new gate first.
             code[index - 2].MoveLabelsTo(anchor);
             // Inserts: this, the same local the comparison loaded, the address of m_craftTimer,
             // the call to ReadyToFinish, and brfalse to the same skip label.
-            code.InsertRange(index - 2, new[] { anchor, elapsed, new CodeInstruction(OpCodes.Ldarg_0), new CodeInstruction(OpCodes.Ldflda, timer), new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(CraftChestWaitPatch), nameof(ReadyToFinish))), new CodeInstruction(OpCodes.Brfalse, skip) });
+            code.InsertRange(index - 2, new[] { anchor, duration, new CodeInstruction(OpCodes.Ldarg_0), new CodeInstruction(OpCodes.Ldflda, timer), new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(CraftChestWaitPatch), nameof(ReadyToFinish))), new CodeInstruction(OpCodes.Brfalse, skip) });
             // Insertion starts at index - 2, so index - 3 is still the original comparison branch.
             // It is widened to the long form because the added instructions can push its target
             // out of short-branch range.

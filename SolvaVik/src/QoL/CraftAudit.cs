@@ -152,8 +152,8 @@ namespace SolvaVik.QoL
                         continue;
 
                     bool isUpgrade = false;
-                    int before = 0;
-                    int after2 = 0;
+                    int qualityBefore = 0;
+                    int qualityAfter = 0;
                     if (item.Quality > 1)
                     {
                         string oldKey = MakeKey(item.ItemKey, item.Quality - 1);
@@ -162,13 +162,13 @@ namespace SolvaVik.QoL
                         if (oldLower > newLower)
                         {
                             isUpgrade = true;
-                            before = item.Quality - 1;
-                            after2 = item.Quality;
+                            qualityBefore = item.Quality - 1;
+                            qualityAfter = item.Quality;
                         }
                     }
 
                     if (isUpgrade)
-                        Send("UPGRADE", item.ItemKey, Localize(item.ItemKey), 1, before, after2, state.Station);
+                        Send("UPGRADE", item.ItemKey, Localize(item.ItemKey), 1, qualityBefore, qualityAfter, state.Station);
                     else
                         Send("CRAFT", item.ItemKey, Localize(item.ItemKey), delta, 0, 0, state.Station);
                     return true;

@@ -188,10 +188,10 @@ internal static class GearGraveService {
     private static bool TryPosition(string value, out Vector3 position) {
         position = default;
         if (string.IsNullOrEmpty(value)) return false;
-        string[] i = value.Split(',');
-        if (i.Length != 3 || !float.TryParse(i[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float x)
-            || !float.TryParse(i[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float y)
-            || !float.TryParse(i[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float z)) return false;
+        string[] parts = value.Split(',');
+        if (parts.Length != 3 || !float.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float x)
+            || !float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float y)
+            || !float.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float z)) return false;
         position = new Vector3(x, y, z);
         return true;
     }

@@ -245,8 +245,8 @@ namespace SolvaVik.QoL
             verbose = Config.Bind("Diagnostics", "VerboseLogging", false, "Extra diagnostics in the BepInEx log.");
             // The UID is read by reflection. If the lookup fails, broadcasts skip every peer and
             // server-origin checks fail.
-            BindingFlags hooks = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
-            peerUidField = typeof(ZNetPeer).GetField("m_uid", hooks);
+            BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+            peerUidField = typeof(ZNetPeer).GetField("m_uid", flags);
             harmony = new Harmony(PluginId);
             // PatchAll scans this assembly for Harmony attribute patches. AchievementSupport and
             // GameInteractionFixes then add their own through the same Harmony instance.

@@ -195,11 +195,11 @@ internal static class PrepareBuildingPatch
     static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
     {
         var list = instructions.ToList();
-        var reason = list.Single(instruction => instruction.opcode == OpCodes.Ldstr && Equals(instruction.operand, "Placed "));
-        int insert = list.IndexOf(reason);
+        var placedString = list.Single(instruction => instruction.opcode == OpCodes.Ldstr && Equals(instruction.operand, "Placed "));
+        int insert = list.IndexOf(placedString);
         var carrier = new CodeInstruction(OpCodes.Ldarg_0);
-        reason.MoveLabelsTo(carrier);
-        reason.MoveBlocksTo(carrier);
+        placedString.MoveLabelsTo(carrier);
+        placedString.MoveBlocksTo(carrier);
         list.InsertRange(insert, new[]
         {
             carrier, new CodeInstruction(OpCodes.Ldarg_1),

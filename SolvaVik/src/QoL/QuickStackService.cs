@@ -69,7 +69,7 @@ namespace SolvaVik.QoL
             // The cooldown is set before the remaining checks, so even a rejected press blocks
             // another press for 0.5 s.
             nextPress = Time.unscaledTime + .5f;
-            if (player == null || (Player)player != Player.m_localPlayer || ((Character)player).IsDead()) return;
+            if (player == null || player != Player.m_localPlayer || ((Character)player).IsDead()) return;
             if (Refresh == null || Save == null || Access == null) { Center("Quick Stack unavailable: chest API missing."); return; }
             running = true;
             // moved sums item units rather than stacks. remote counts chests owned by another
@@ -158,7 +158,7 @@ namespace SolvaVik.QoL
         internal static bool Eligible(Container chest, ZNetView view, Player player, float range,
             bool allowInUse = false)
         {
-            if (chest == null || player == null || (Player)player != Player.m_localPlayer ||
+            if (chest == null || player == null || player != Player.m_localPlayer ||
                 ((Character)player).IsDead() || view == null || !view.IsValid() ||
                 (!allowInUse && view.IsOwner() && chest.IsInUse() ||
                 chest.m_autoDestroyEmpty || chest.m_wagon != null || chest.GetInventory() == null ||

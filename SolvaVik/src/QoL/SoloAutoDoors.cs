@@ -80,11 +80,11 @@ namespace SolvaVik.QoL
                 var view = tracked.Key;
                 // Unity's == null also catches destroyed views, so they are queued for removal.
                 if (view == null || !view.IsValid() || !view.IsOwner()) { finished.Add(view); continue; }
-                var z = view.GetZDO();
-                if (z.GetInt(ZDOVars.s_state, 0) == 0) finished.Add(view);
+                var zdo = view.GetZDO();
+                if (zdo.GetInt(ZDOVars.s_state, 0) == 0) finished.Add(view);
                 else if (now - tracked.Value >= delay.Value)
                 {
-                    z.Set(ZDOVars.s_state, 0);
+                    zdo.Set(ZDOVars.s_state, 0);
                     finished.Add(view);
                 }
             }

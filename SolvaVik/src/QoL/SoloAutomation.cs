@@ -172,7 +172,7 @@ internal sealed class SoloAutomation
         var drops = UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.InstanceID);
         if (drops.Length == 0) return;
         var now = ZNet.instance.GetTime().Ticks;
-        var player = Player.m_localPlayer.transform.position;
+        var playerPosition = Player.m_localPlayer.transform.position;
         var attempts = 0;
         // The counter i lets each drop be visited at most once per pass, while attempts caps only
         // the drops that reach a store attempt. For example, with 30 drops, the cursor at 28 and a
@@ -196,9 +196,9 @@ internal sealed class SoloAutomation
                 continue;
             // Compared against the squared pickup distance. With 4 m, a player within squared
             // distance 16 counts as nearby for the grace check.
-            var distance = (player - drop.transform.position).sqrMagnitude;
+            var sqrDistance = (playerPosition - drop.transform.position).sqrMagnitude;
             if (!GroundStoreRules.CanStoreLocalDrop(
-                    now, zdo.GetLong(ZDOVars.s_spawnTime, 0), distance < pickupDistance.Value * pickupDistance.Value, pickupGrace.Value) ||
+                    now, zdo.GetLong(ZDOVars.s_spawnTime, 0), sqrDistance < pickupDistance.Value * pickupDistance.Value, pickupGrace.Value) ||
                 !drop.CanPickup(true)) continue;
             var ids = NearbyChests(chests, drop.transform.position, storeRange.Value);
             if (ids.Count == 0) continue;

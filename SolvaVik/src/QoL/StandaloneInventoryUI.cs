@@ -146,7 +146,7 @@ internal static class StandaloneInventoryUI
         // Darker inner shade inset 5 units from each edge of the preview area.
         bgr.anchorMin = Vector2.zero; bgr.anchorMax = Vector2.one; bgr.offsetMin = new Vector2(5f, 5f); bgr.offsetMax = new Vector2(-5f, -5f);
         Image bgi = bg.GetComponent<Image>(); bgi.color = new Color(0.055f, 0.035f, 0.018f, 0.48f); bgi.raycastTarget = false;
-        Outline o = previewGo.AddComponent<Outline>(); o.effectColor = new Color(0.04f, 0.025f, 0.012f, 0.80f); o.effectDistance = new Vector2(2f, -2f); o.useGraphicAlpha = true;
+        Outline outline = previewGo.AddComponent<Outline>(); outline.effectColor = new Color(0.04f, 0.025f, 0.012f, 0.80f); outline.effectDistance = new Vector2(2f, -2f); outline.useGraphicAlpha = true;
         Shadow shadow = panelObject.AddComponent<Shadow>(); shadow.effectColor = new Color(0f, 0f, 0f, 0.55f); shadow.effectDistance = new Vector2(4f, -4f); shadow.useGraphicAlpha = true;
         // The new panel is shown only while the inventory GUI is visible.
         panelObject.SetActive(InventoryGui.IsVisible());
@@ -186,9 +186,9 @@ internal static class StandaloneInventoryUI
         Image[] images = source.GetComponentsInChildren<Image>(true);
         Image best = null;
         float bestScore = float.MinValue;
-        // sourceArea holds only the source width; both values are floored at 1 so the size ratios
+        // sourceWidth and sourceHeight are floored at 1 so the size ratios
         // below stay defined.
-        float sourceArea = Mathf.Max(1f, source.rect.width);
+        float sourceWidth = Mathf.Max(1f, source.rect.width);
         float sourceHeight = Mathf.Max(1f, source.rect.height);
         foreach (Image image in images)
         {
@@ -209,7 +209,7 @@ internal static class StandaloneInventoryUI
             if (combined.Contains("woodpanel")) score += 1000000f;
             else if (combined.Contains("wood")) score += 500000f;
             else if (combined.Contains("panel") || combined.Contains("background") || combined.Contains("bkg")) score += 100000f;
-            if (width >= sourceArea * 0.55f) score += 50000f;
+            if (width >= sourceWidth * 0.55f) score += 50000f;
             if (height >= sourceHeight * 0.45f) score += 50000f;
             score += Mathf.Min(width * height, 250000f) * 0.01f;
             // The comparison is strict, so among equal scores the first image found wins.
@@ -262,9 +262,9 @@ internal static class StandaloneInventoryUI
             }
             else if (RustyBackpackWeightOriginalStates.Count > 0)
             {
-                foreach (KeyValuePair<GameObject, bool> item in RustyBackpackWeightOriginalStates)
+                foreach (KeyValuePair<GameObject, bool> entry in RustyBackpackWeightOriginalStates)
                 {
-                    if (item.Key != null) item.Key.SetActive(item.Value);
+                    if (entry.Key != null) entry.Key.SetActive(entry.Value);
                 }
                 RustyBackpackWeightOriginalStates.Clear();
             }
@@ -389,10 +389,10 @@ internal static class StandaloneInventoryUI
         if (!StandaloneInventory.IsPlayerInventory(owner)) return;
         EnsurePanel();
         if (panelObject == null || slotRoot == null || previewRoot == null) return;
-        FieldInfo f = AccessTools.Field(typeof(InventoryGrid), "m_elements");
+        FieldInfo elementsField = AccessTools.Field(typeof(InventoryGrid), "m_elements");
         // The cell list is read by reflection; if the field is missing or not a list, layout
         // stops.
-        IList elements = f == null ? null : f.GetValue(grid) as IList;
+        IList elements = elementsField == null ? null : elementsField.GetValue(grid) as IList;
         if (elements == null) return;
         int width = owner.GetWidth();
         int visibleRows = StandaloneInventory.NormalRows(owner);
@@ -497,7 +497,7 @@ internal static class StandaloneInventoryUI
         if (element == null) return null;
         Component componentElement = element as Component;
         if (componentElement != null) return componentElement.gameObject;
-        try { PropertyInfo p = element.GetType().GetProperty("gameObject", AllInstance); if (p != null) { GameObject go = p.GetValue(element, null) as GameObject; if (go != null) return go; } }
+        try { PropertyInfo property = element.GetType().GetProperty("gameObject", AllInstance); if (property != null) { GameObject go = property.GetValue(element, null) as GameObject; if (go != null) return go; } }
         catch { }
         try { FieldInfo field = element.GetType().GetField("m_go", AllInstance); if (field != null) return field.GetValue(element) as GameObject; }
         catch { }
