@@ -11,7 +11,7 @@
 #nullable disable
 using System;
 using System.Collections.Generic;
-using Bepinex = BepInEx.Bootstrap;
+using BepInEx.Bootstrap;
 using HarmonyLib;
 using UnityEngine;
 
@@ -108,7 +108,7 @@ internal static class BackpackAuthority
     /// <summary>
     /// When PluginInfos is null this evaluates to false.
     /// </summary>
-    internal static bool LegacyAuthorityPresent => Bepinex.Chainloader.PluginInfos?.ContainsKey("com.selmelor.solvavikserverqol") ?? false;
+    internal static bool LegacyAuthorityPresent => Chainloader.PluginInfos?.ContainsKey("com.selmelor.solvavikserverqol") ?? false;
 
     /// <summary>
     /// Linear search over the current peers; returns null when ZNet is missing or no peer has the
@@ -127,7 +127,7 @@ internal static class BackpackAuthority
         return null;
     }
 
-    internal static bool ArgusBackpackPresent => Bepinex.Chainloader.PluginInfos != null && Bepinex.Chainloader.PluginInfos.ContainsKey(ArgusBackpackGuid);
+    internal static bool ArgusBackpackPresent => Chainloader.PluginInfos != null && Chainloader.PluginInfos.ContainsKey(ArgusBackpackGuid);
 
     /// <summary>
     /// CanonicalBackpacks is emptied too, so the next lookup for each player runs a fresh global

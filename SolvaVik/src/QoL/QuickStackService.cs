@@ -56,7 +56,7 @@ namespace SolvaVik.QoL
             // carried item has a name match there with Capacity above zero.
             ChestAccessHandoff.Begin(player, range, 0, () => Plugin.Instance != null &&
                 Plugin.Instance.Effective != null && Plugin.Instance.Effective.QuickStack,
-                chest => QuickStackPolicy.CanStore(chest) && ((Humanoid)player).GetInventory().GetAllItems().Any(item =>
+                chest => QuickStackPolicy.CanStore(chest) && player.GetInventory().GetAllItems().Any(item =>
                     Safe(item) && HasName(chest.GetInventory(), item.m_shared.m_name) &&
                     QuickStackTransfer.Capacity(chest.GetInventory(), item) > 0),
                 () => Run(player, range));
@@ -69,7 +69,7 @@ namespace SolvaVik.QoL
             // The cooldown is set before the remaining checks, so even a rejected press blocks
             // another press for 0.5 s.
             nextPress = Time.unscaledTime + .5f;
-            if (player == null || player != Player.m_localPlayer || ((Character)player).IsDead()) return;
+            if (player == null || player != Player.m_localPlayer || player.IsDead()) return;
             if (Refresh == null || Save == null || Access == null) { Center("Quick Stack unavailable: chest API missing."); return; }
             running = true;
             // moved sums item units rather than stacks. remote counts chests owned by another
@@ -77,7 +77,7 @@ namespace SolvaVik.QoL
             int moved = 0, remote = 0, other = 0;
             try
             {
-                var inv = ((Humanoid)player).GetInventory(); if (inv == null) return;
+                var inv = player.GetInventory(); if (inv == null) return;
                 foreach (var chest in ContainerService.Nearby(player, range))
                 {
                     var view = ContainerService.GetNetView(chest);
@@ -159,7 +159,7 @@ namespace SolvaVik.QoL
             bool allowInUse = false)
         {
             if (chest == null || player == null || player != Player.m_localPlayer ||
-                ((Character)player).IsDead() || view == null || !view.IsValid() ||
+                player.IsDead() || view == null || !view.IsValid() ||
                 (!allowInUse && view.IsOwner() && chest.IsInUse() ||
                 chest.m_autoDestroyEmpty || chest.m_wagon != null || chest.GetInventory() == null ||
                 float.IsNaN(range) || range <= 0f || range > 100f))
@@ -167,18 +167,18 @@ namespace SolvaVik.QoL
             var zdo = view.GetZDO();
             if (zdo.GetBool(Backpack, false) || zdo.GetBool(Grave, false)) return false;
             // Only built pieces count, and chests under a tombstone, ship or Vagon are excluded.
-            if (((Component)chest).GetComponentInParent<TombStone>() != null ||
-                ((Component)chest).GetComponentInParent<Ship>() != null ||
-                ((Component)chest).GetComponentInParent<Vagon>() != null ||
-                ((Component)chest).GetComponentInParent<Piece>() == null) return false;
+            if (chest.GetComponentInParent<TombStone>() != null ||
+                chest.GetComponentInParent<Ship>() != null ||
+                chest.GetComponentInParent<Vagon>() != null ||
+                chest.GetComponentInParent<Piece>() == null) return false;
             // Compares squared distances: with range 10 a chest 12 m away gives 144 > 100 and is
             // rejected.
-            if ((((Component)player).transform.position - ((Component)chest).transform.position).sqrMagnitude > range * range)
+            if ((player.transform.position - chest.transform.position).sqrMagnitude > range * range)
                 return false;
             // Calls the reflected CheckAccess with the player ID and unboxes its bool result.
             if (!(bool)Access.Invoke(chest, new object[] { player.GetPlayerID() })) return false;
             return !chest.m_checkGuardStone ||
-                PrivateArea.CheckAccess(((Component)chest).transform.position, 0f, false, false);
+                PrivateArea.CheckAccess(chest.transform.position, 0f, false, false);
         }
 
         /// <summary>

@@ -57,7 +57,7 @@ internal static class BackpackGraveAnchorAwakePatch
         if (view == null || !view.IsValid() ||
             !view.GetZDO().GetBool("RHSQOL_RustyBackpack_Grave", false)) return;
         if (!view.GetZDO().GetZDOID(
-                "RHSQOL_RustyBackpack_DeathAnchor").IsNone() &&
+                BackpackDeathPlacement.AnchorKey).IsNone() &&
             __instance.GetComponent<BackpackGraveAnchor>() == null)
             __instance.gameObject.AddComponent<BackpackGraveAnchor>();
     }
@@ -175,7 +175,7 @@ internal sealed class BackpackGraveAnchor : MonoBehaviour
             ReleaseBody();
             return;
         }
-        var id = zdo.GetZDOID("RHSQOL_RustyBackpack_DeathAnchor");
+        var id = zdo.GetZDOID(BackpackDeathPlacement.AnchorKey);
         var anchorZdo = id.IsNone() ? null : ZDOMan.instance.GetZDO(id);
         // The anchor's ZDO must pass IsInventoryGrave for the grave's stored owner, otherwise the
         // grave is released and not moved.
